@@ -12,8 +12,11 @@ namespace SolveRa
     /// <summary>
     /// One module of a FentetorPlugin.
     /// </summary>
-    public abstract class FentetorModule : MonoBehaviour
+    public abstract partial class FentetorModule : MonoBehaviour
     {
+        /// <summary>The GUID of the combined plugin that hosts the modules.</summary>
+        public const string CoreGuid = "fentetor.valheim.building";
+
         internal FentetorPlugin Host;
         internal ModuleInfo Info2;
 

@@ -32,6 +32,9 @@ namespace SolveRa
 
         protected abstract ModuleInfo[] Modules { get; }
 
+        /// <summary>A host of one module only; the combined plugin's modules keep their titles in their sections.</summary>
+        protected internal virtual bool IsStandalone => false;
+
         private string MigratedFile =>
             Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".migrated.txt");
 
@@ -235,6 +238,17 @@ namespace SolveRa
             {
                 Logger.LogWarning("Could not write " + MigratedFile + ": " + ex.Message);
             }
+        }
+
+        /// <summary>True the first time a key is asked, remembered across starts.</summary>
+        internal bool FirstTime(string key)
+        {
+            if (_migrated.Contains(key))
+            {
+                return false;
+            }
+            Remember(key);
+            return true;
         }
 
         private void Forget(string key)

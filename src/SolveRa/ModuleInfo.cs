@@ -24,16 +24,19 @@ namespace SolveRa
         /// switch on during the first run.
         /// </summary>
         public readonly bool DefaultOn;
+        /// <summary>Titles the sub-mod had before, whose switch and sections hold its settings.</summary>
+        public readonly string[] OldTitles;
 
         public ModuleInfo(Type type, string title, string oldGuid, string description,
-            string[] requires = null, bool defaultOn = true)
+            string[] requires = null, bool enabledByDefault = true, params string[] oldTitles)
         {
             Type = type;
             Title = title;
             OldGuid = oldGuid;
             Description = description;
             Requires = requires ?? new string[0];
-            DefaultOn = defaultOn;
+            DefaultOn = enabledByDefault;
+            OldTitles = oldTitles;
         }
     }
 }

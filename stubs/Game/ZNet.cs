@@ -1,0 +1,30 @@
+// Stand-in for the game's network objects: a ZNetView holds one ZDO, a plain store of named values.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZDO
+{
+    private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
+    public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out var v) ? (bool)v : defaultValue;
+    public float GetFloat(string name, float defaultValue = 0f) => m_values.TryGetValue(name, out var v) ? (float)v : defaultValue;
+    public void Set(string name, bool value) => m_values[name] = value;
+    public void Set(string name, float value) => m_values[name] = value;
+}
+
+public class ZNetView : MonoBehaviour
+{
+    public static bool m_forceDisableInit;
+    private ZDO m_zdo;
+
+    private void Awake()
+    {
+        if (!m_forceDisableInit) m_zdo = new ZDO();
+    }
+
+    public bool IsValid() => m_zdo != null;
+    public ZDO GetZDO() => m_zdo;
+}
+
+public class Container : MonoBehaviour
+{
+}
