@@ -1,0 +1,6 @@
+// Stand-in for the game's BuildUiTagButton.
+using UnityEngine;
+
+public class BuildUiTagButton : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's Character.
+using UnityEngine;
+
+public class Character : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's Destructible.
+using UnityEngine;
+
+public class Destructible : MonoBehaviour
+{
+}

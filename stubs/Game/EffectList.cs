@@ -1,0 +1,4 @@
+// Stand-in for the game's EffectList.
+public class EffectList
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's GameCamera.
+using UnityEngine;
+
+public class GameCamera : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's Humanoid.
+using UnityEngine;
+
+public class Humanoid : Character
+{
+}

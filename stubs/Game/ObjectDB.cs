@@ -1,0 +1,6 @@
+// Stand-in for the game's ObjectDB.
+using UnityEngine;
+
+public class ObjectDB : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's Piece.
+using UnityEngine;
+
+public class Piece : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's PieceTable.
+using UnityEngine;
+
+public class PieceTable : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's StationExtension.
+using UnityEngine;
+
+public class StationExtension : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's TeleportWorld.
+using UnityEngine;
+
+public class TeleportWorld : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's TerrainComp.
+using UnityEngine;
+
+public class TerrainComp : MonoBehaviour
+{
+}

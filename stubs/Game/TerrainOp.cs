@@ -1,0 +1,6 @@
+// Stand-in for the game's TerrainOp.
+using UnityEngine;
+
+public class TerrainOp : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's WearNTear.
+using UnityEngine;
+
+public class WearNTear : MonoBehaviour
+{
+}

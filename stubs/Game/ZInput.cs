@@ -1,0 +1,4 @@
+// Stand-in for the game's ZInput.
+public class ZInput
+{
+}

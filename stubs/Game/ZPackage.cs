@@ -1,0 +1,4 @@
+// Stand-in for the game's ZPackage.
+public class ZPackage
+{
+}

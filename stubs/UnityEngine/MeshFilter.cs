@@ -1,0 +1,7 @@
+// Stand-in for Unity's MeshFilter.
+namespace UnityEngine
+{
+    public class MeshFilter : Component
+    {
+    }
+}
