@@ -1,7 +1,0 @@
-// Stand-in for Unity's Sprite.
-namespace UnityEngine
-{
-    public class Sprite : Object
-    {
-    }
-}
