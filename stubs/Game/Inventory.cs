@@ -1,4 +1,15 @@
-// Stand-in for the game's Inventory.
+// Stand-in for the game's Inventory: its items, and whether they may go through a portal.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
 public class Inventory
 {
+    private List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+
+    /// <summary>Items that may not teleport block it; a portal that allows all items is still blocked by tool tier 1000 and up.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsTeleportable(bool allowAllItems) =>
+        !m_inventory.Exists(i => allowAllItems ? i.m_shared.m_toolTier >= 1000 : !i.m_shared.m_teleportable);
 }

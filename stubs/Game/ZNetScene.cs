@@ -12,4 +12,6 @@ public class ZNetScene : MonoBehaviour
     public void Awake() { instance = this; }
 
     private void OnDestroy() { if (instance == this) instance = null; }
+
+    public GameObject GetPrefab(string name) => m_prefabs.Find(p => p && p.name == name);
 }

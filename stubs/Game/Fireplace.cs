@@ -1,0 +1,6 @@
+// Stand-in for the game's Fireplace.
+using UnityEngine;
+
+public class Fireplace : MonoBehaviour
+{
+}
