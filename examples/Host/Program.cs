@@ -11,4 +11,4 @@ Directory.CreateDirectory(configPath);
 Paths.ConfigPath = Path.GetFullPath(configPath);
 Chainloader.Load(typeof(Jotunn.Main).Assembly, typeof(TelvoRo.Plugin).Assembly);
 Frames.Run(10);
-Console.WriteLine("Settings: " + Path.Combine(Paths.ConfigPath, TelvoRo.Plugin.Guid + ".cfg"));
+System.Console.WriteLine("Settings: " + Path.Combine(Paths.ConfigPath, TelvoRo.Plugin.Guid + ".cfg"));

@@ -12,7 +12,7 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void Log(LogLevel level, object data) => Console.Out.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        public void Log(LogLevel level, object data) => System.Console.Out.WriteLine($"[{level,-7}:{SourceName}] {data}");
 
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);

@@ -1,4 +1,5 @@
-// Stand-in for the game's WearNTear: health, wetness from rain or water, wear.
+// Stand-in for the game's WearNTear: health, wetness from rain or water, wear; the live list of pieces, their material and their snow objects, shown from the snow buildup.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -8,8 +9,6 @@ public class WearNTear : MonoBehaviour
     private float m_healthNow;
     /// <summary>Rain falls on the piece and no roof covers it.</summary>
     private bool m_rainWet;
-
-    private void Awake() { m_healthNow = m_health; }
 
     public float GetHealthPercentage() => m_healthNow / m_health;
 
@@ -27,5 +26,28 @@ public class WearNTear : MonoBehaviour
     public void UpdateWear(float time)
     {
         if (IsWet()) m_healthNow = Mathf.Max(0f, m_healthNow - time);
+    }
+
+    public enum MaterialType { Wood, HardWood, Stone, Marble, Ashstone, Ancient, Iron, Ruby }
+
+    private static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
+    public MeshRenderer m_snow, m_snowWorn, m_snowBroken;
+    public float m_snowBuildup;
+    public MaterialType m_materialType;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_healthNow = m_health; s_allInstances.Add(this); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDestroy() => s_allInstances.Remove(this);
+
+    public static List<WearNTear> GetAllInstances() => s_allInstances;
+
+    /// <summary>The snow objects are shown while the buildup is past a quarter, hidden otherwise.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateSnowVisual()
+    {
+        foreach (MeshRenderer snow in new[] { m_snow, m_snowWorn, m_snowBroken })
+            if (snow != null) snow.gameObject.SetActive(m_snowBuildup > 0.25f);
     }
 }

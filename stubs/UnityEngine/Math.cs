@@ -358,4 +358,11 @@ namespace UnityEngine
         public Vector2 size => new Vector2(width, height);
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
     }
+
+    /// <summary>An affine transform: three axis columns and a translation.</summary>
+    public struct Matrix4x4
+    {
+        public Vector3 c0, c1, c2, c3;
+        public Vector3 MultiplyPoint3x4(Vector3 p) => c0 * p.x + c1 * p.y + c2 * p.z + c3;
+    }
 }

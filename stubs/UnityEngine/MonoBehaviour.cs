@@ -190,10 +190,10 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Info   :   Unity Log] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning:   Unity Log] " + message);
-        public static void LogError(object message) => Console.WriteLine("[Error  :   Unity Log] " + message);
-        public static void LogException(Exception e) => Console.WriteLine("[Error  :   Unity Log] " + e);
+        public static void Log(object message) => System.Console.WriteLine("[Info   :   Unity Log] " + message);
+        public static void LogWarning(object message) => System.Console.WriteLine("[Warning:   Unity Log] " + message);
+        public static void LogError(object message) => System.Console.WriteLine("[Error  :   Unity Log] " + message);
+        public static void LogException(Exception e) => System.Console.WriteLine("[Error  :   Unity Log] " + e);
         public static void DrawLine(Vector3 a, Vector3 b, Color c, float duration = 0f) { }
     }
 }

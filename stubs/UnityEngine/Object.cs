@@ -419,6 +419,7 @@ namespace UnityEngine
             get => _parent == null ? localRotation : _parent.rotation * localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
+        public Matrix4x4 localToWorldMatrix => new Matrix4x4 { c0 = TransformVector(Vector3.right), c1 = TransformVector(Vector3.up), c2 = TransformVector(Vector3.forward), c3 = position };
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }

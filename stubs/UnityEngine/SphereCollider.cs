@@ -4,5 +4,6 @@ namespace UnityEngine
     public class SphereCollider : Collider
     {
         public float radius = 0.5f;
+        public override Bounds bounds => WorldBounds(transform, new Bounds(Vector3.zero, Vector3.one * radius * 2f));
     }
 }
