@@ -1,6 +1,8 @@
-// Stand-in for the game's BuildUi.
+// Stand-in for the game's BuildUi: the build menu's cached rows.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class BuildUi : MonoBehaviour
 {
+    private List<Piece> m_tempPieces = new List<Piece>();
 }

@@ -12,4 +12,19 @@ public class Inventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsTeleportable(bool allowAllItems) =>
         !m_inventory.Exists(i => allowAllItems ? i.m_shared.m_toolTier >= 1000 : !i.m_shared.m_teleportable);
+// Stand-in for the game's Inventory: stacks counted and taken by item name.
+using System.Collections.Generic;
+
+public class Inventory
+{
+    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+
+    public int CountItems(string name)
+    {
+        int n = 0;
+        foreach (var item in m_inventory) if (item.m_shared.m_name == name) n += item.m_stack;
+        return n;
+    }
 }

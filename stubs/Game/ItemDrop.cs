@@ -1,4 +1,5 @@
 // Stand-in for the game's ItemDrop: an item and its shared data.
+// Stand-in for the game's ItemDrop: an item prefab and its data (name, weight, icon, the tool's build pieces).
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
@@ -14,4 +15,19 @@ public class ItemDrop : MonoBehaviour
         public bool m_teleportable = true;
         public int m_toolTier;
     }
+        public class SharedData
+        {
+            public string m_name = "";
+            public float m_weight = 1f;
+            public Sprite[] m_icons = new Sprite[0];
+            public PieceTable m_buildPieces;
+        }
+
+        public SharedData m_shared = new SharedData();
+        public int m_stack = 1;
+
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
+    }
+
+    public ItemData m_itemData = new ItemData();
 }

@@ -1,6 +1,7 @@
 // Stand-in for the game's Piece: comfort group, target flags, creator, the set of live comfort pieces.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags and the creator that marks a player-built piece.
 using UnityEngine;
 
 public class Piece : MonoBehaviour
@@ -23,5 +24,25 @@ public class Piece : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCreator(long uid) { m_creator = uid; }
 
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
+
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+    }
+
+    public string m_name = "";
+    public string m_description = "";
+    public Sprite m_icon;
+    public PieceCategory m_category;
+    public Requirement[] m_resources = new Requirement[0];
+    public CraftingStation m_craftingStation;
+    public bool m_repairPiece;
+    public bool m_removePiece;
+    private long m_creator;
+
+    public void SetCreator(long uid) => m_creator = uid;
+    public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0;
 }

@@ -1,4 +1,5 @@
 // Stand-in for the game's Utils: the prefab name of an instance.
+// Stand-in for the game's Utils: a prefab's name without "(Clone)".
 using UnityEngine;
 
 public static class Utils
@@ -8,5 +9,6 @@ public static class Utils
         string name = gameObject.name;
         int clone = name.IndexOf("(Clone)", System.StringComparison.Ordinal);
         return clone < 0 ? name : name.Substring(0, clone);
+        return (clone >= 0 ? name.Substring(0, clone) : name).Trim();
     }
 }

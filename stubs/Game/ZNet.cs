@@ -24,7 +24,3 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
 }
-
-public class Container : MonoBehaviour
-{
-}

@@ -287,6 +287,9 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             if (type == typeof(Transform)) return transform;
+            // A new, unparented object takes a RectTransform in place of its Transform, as UI objects do.
+            if (type == typeof(RectTransform) && !(transform is RectTransform) && transform.parent == null && transform.childCount == 0)
+                return Components[0] = new RectTransform { _gameObject = this };
             var c = (Component)Activator.CreateInstance(type, true);
             AddInternal(c);
             if (c is MonoBehaviour mb && activeInHierarchy) Lifecycle.Wake(mb);
