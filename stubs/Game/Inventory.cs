@@ -1,4 +1,4 @@
-// Stand-in for the game's Inventory: its items, and whether they may go through a portal.
+// Stand-in for the game's Inventory: its items, counted by name, and whether they may go through a portal.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -12,14 +12,6 @@ public class Inventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsTeleportable(bool allowAllItems) =>
         !m_inventory.Exists(i => allowAllItems ? i.m_shared.m_toolTier >= 1000 : !i.m_shared.m_teleportable);
-// Stand-in for the game's Inventory: stacks counted and taken by item name.
-using System.Collections.Generic;
-
-public class Inventory
-{
-    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public int CountItems(string name)
     {

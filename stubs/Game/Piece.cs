@@ -1,7 +1,6 @@
-// Stand-in for the game's Piece: comfort group, target flags, creator, the set of live comfort pieces.
+// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, the live comfort pieces.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags and the creator that marks a player-built piece.
 using UnityEngine;
 
 public class Piece : MonoBehaviour
@@ -40,9 +39,7 @@ public class Piece : MonoBehaviour
     public CraftingStation m_craftingStation;
     public bool m_repairPiece;
     public bool m_removePiece;
-    private long m_creator;
 
-    public void SetCreator(long uid) => m_creator = uid;
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0;
 }

@@ -1,5 +1,4 @@
 // Stand-in for the game's Utils: the prefab name of an instance.
-// Stand-in for the game's Utils: a prefab's name without "(Clone)".
 using UnityEngine;
 
 public static class Utils
@@ -9,6 +8,5 @@ public static class Utils
         string name = gameObject.name;
         int clone = name.IndexOf("(Clone)", System.StringComparison.Ordinal);
         return clone < 0 ? name : name.Substring(0, clone);
-        return (clone >= 0 ? name.Substring(0, clone) : name).Trim();
     }
 }

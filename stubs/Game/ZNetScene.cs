@@ -14,5 +14,4 @@ public class ZNetScene : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p && p.name == name);
-    public GameObject GetPrefab(string name) => m_prefabs.Find(g => g != null && g.name == name);
 }
