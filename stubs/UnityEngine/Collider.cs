@@ -1,5 +1,4 @@
 // Stand-in for Unity's colliders: world-space bounds (box, mesh) that the stand-in Physics tests.
-// Stand-in for Unity's colliders: world-space bounds of a box (rotated and scaled with its transform) for the plain physics queries.
 namespace UnityEngine
 {
     public class Collider : Component
@@ -17,9 +16,6 @@ namespace UnityEngine
                 b.Encapsulate(transform.TransformPoint(new Vector3((i & 1) != 0 ? local.max.x : local.min.x, (i & 2) != 0 ? local.max.y : local.min.y, (i & 4) != 0 ? local.max.z : local.min.z)));
             return b;
         }
-        public bool enabled = true;
-        public bool isTrigger;
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public class BoxCollider : Collider
@@ -33,19 +29,5 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public override Bounds bounds => sharedMesh == null ? base.bounds : WorldBounds(transform, sharedMesh.bounds);
-        public Vector3 center;
-        public Vector3 size = Vector3.one;
-
-        public override Bounds bounds
-        {
-            get
-            {
-                var b = new Bounds(transform.TransformPoint(center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(center + Vector3.Scale(size * 0.5f,
-                        new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
-            }
-        }
     }
 }

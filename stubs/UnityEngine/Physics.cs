@@ -1,6 +1,5 @@
 // Stand-in for Unity's Physics and LayerMask: casts and overlaps over the world bounds of the live colliders, by layer mask.
 using System.Collections.Generic;
-// Stand-in for Unity's physics: queries test the world bounds of the enabled colliders in live objects against a layer mask.
 using System.Linq;
 
 namespace UnityEngine
@@ -16,13 +15,6 @@ namespace UnityEngine
         public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
         public static int GetMask(params string[] layerNames) =>
             layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
-    public static class LayerMask
-    {
-        /// <summary>The layer names the code uses; a layer is its index here.</summary>
-        static readonly string[] Names = { "Default", "static_solid", "Default_small", "terrain", "piece", "piece_nonsolid", "item", "ghost" };
-
-        public static int NameToLayer(string name) => System.Array.IndexOf(Names, name);
-        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
     }
 
     public static class Physics
@@ -93,14 +85,6 @@ namespace UnityEngine
         {
             int n = Mathf.Min(found.Count, results.Length);
             found.CopyTo(0, results, 0, n);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask)
-        {
-            var box = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(center + orientation * Vector3.Scale(halfExtents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
-            int n = 0;
-            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-                if (n < results.Length && c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && c.bounds.Intersects(box)) results[n++] = c;
             return n;
         }
     }
