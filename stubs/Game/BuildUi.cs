@@ -5,4 +5,5 @@ using UnityEngine;
 public class BuildUi : MonoBehaviour
 {
     private List<Piece> m_tempPieces = new List<Piece>();
+    public bool SearchFieldFocused { get; set; }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's Hud: the build menu it holds.
+// Stand-in for the game's Hud: the build menu it holds, shown while its object is active.
 using UnityEngine;
 
 public class Hud : MonoBehaviour
@@ -8,4 +8,5 @@ public class Hud : MonoBehaviour
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
+    public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi != null && instance.m_buildUi.gameObject.activeInHierarchy;
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's WearNTear: health, wetness from rain or water, wear; the live list of pieces, their material and their snow objects, shown from the snow buildup.
+// Stand-in for the game's WearNTear: health, wetness from rain or water, wear, repair; the live list of pieces, their material and their snow objects, shown from the snow buildup.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -49,5 +49,13 @@ public class WearNTear : MonoBehaviour
     {
         foreach (MeshRenderer snow in new[] { m_snow, m_snowWorn, m_snowBroken })
             if (snow != null) snow.gameObject.SetActive(m_snowBuildup > 0.25f);
+    }
+
+    /// <summary>Back to full health; false when it already was.</summary>
+    public bool Repair()
+    {
+        if (m_healthNow >= m_health) return false;
+        m_healthNow = m_health;
+        return true;
     }
 }

@@ -5,10 +5,15 @@ using UnityEngine;
 public class ZDO
 {
     private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
+    private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
+    /// <summary>Stand-in: 1 is this client, any other id another peer.</summary>
+    public long m_owner = 1;
     public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out var v) ? (bool)v : defaultValue;
     public float GetFloat(string name, float defaultValue = 0f) => m_values.TryGetValue(name, out var v) ? (float)v : defaultValue;
     public void Set(string name, bool value) => m_values[name] = value;
     public void Set(string name, float value) => m_values[name] = value;
+    public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out var v) ? v : defaultValue;
+    public void Set(int hash, float value) => m_floats[hash] = value;
 }
 
 public class ZNetView : MonoBehaviour
@@ -23,4 +28,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
+    public bool IsOwner() => IsValid() && m_zdo.m_owner == 1;
+    public void ClaimOwnership() { if (IsValid()) m_zdo.m_owner = 1; }
 }
