@@ -1,4 +1,6 @@
 // Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, the live comfort pieces.
+// Stand-in for the game's Piece: comfort group, target flags, creator, the set of live comfort pieces.
+// Stand-in for the game's Piece: its snap points (children tagged "snappoint"), the list of live pieces.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -42,4 +44,29 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0;
+    private static List<Piece> s_allPieces = new List<Piece>();
+    public bool m_inCeilingOnly;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake() { s_allPieces.Add(this); }
+
+    private void OnDestroy() { s_allPieces.Remove(this); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GetSnapPoints(List<Transform> points)
+    {
+        for (int i = 0; i < transform.childCount; i++)
+            if (transform.GetChild(i).CompareTag("snappoint")) points.Add(transform.GetChild(i));
+    }
+
+    /// <summary>The snap points of every piece within radius, the placement ghost left out.</summary>
+    public static void GetSnapPoints(Vector3 point, float radius, List<Transform> points, List<Piece> pieces)
+    {
+        foreach (var piece in s_allPieces)
+            if (piece.gameObject.layer != LayerMask.NameToLayer("ghost") && Vector3.Distance(point, piece.transform.position) < radius)
+            {
+                piece.GetSnapPoints(points);
+                pieces.Add(piece);
+            }
+    }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece) and its messages (kept, stand-in only, in m_messages).
 using System.Collections.Generic;
+// Stand-in for the game's Player: the placement ghost following the build ray and snapping to the nearest snap points.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -24,4 +26,63 @@ public class Player : Humanoid
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece) => false;
+    private GameObject m_placementGhost;
+    private int m_placeRotation;
+    private float m_placeRotationDegrees = 22.5f;
+    private int m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+    private int m_manualSnapPoint = -1;
+    private List<Transform> m_tempSnapPoints1 = new List<Transform>();
+    private List<Transform> m_tempSnapPoints2 = new List<Transform>();
+    private List<Piece> m_tempPieces = new List<Piece>();
+
+    private void Update() { if (m_placementGhost != null) UpdatePlacementGhost(false); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (!PieceRayTest(out var point, out _, out _, out _, out _, false)) return;
+        var ghost = m_placementGhost.transform;
+        ghost.position = point;
+        ghost.rotation = Quaternion.Euler(0, m_placeRotationDegrees * m_placeRotation, 0);
+        if (FindClosestSnapPoints(ghost, 0.5f, out var a, out var b, m_tempPieces)) ghost.position += b.position - a.position;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
+    {
+        var eye = GameCamera.instance.transform;
+        bool hit = Physics.Raycast(eye.position, eye.forward, out var info, 50f, m_placeRayMask);
+        point = info.point;
+        normal = info.normal;
+        piece = hit ? info.collider.GetComponentInParent<Piece>() : null;
+        heightmap = hit ? info.collider.GetComponent<Heightmap>() : null;
+        waterSurface = null;
+        return hit;
+    }
+
+    /// <summary>The ghost's point (only the chosen one, if any) and the near point closest to each other within maxSnapDistance.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool FindClosestSnapPoints(Transform ghost, float maxSnapDistance, out Transform a, out Transform b, List<Piece> pieces)
+    {
+        m_tempSnapPoints1.Clear();
+        ghost.GetComponent<Piece>().GetSnapPoints(m_tempSnapPoints1);
+        m_tempSnapPoints2.Clear();
+        pieces.Clear();
+        Piece.GetSnapPoints(ghost.position, 10f, m_tempSnapPoints2, pieces);
+        a = b = null;
+        float best = float.MaxValue;
+        for (int i = 0; i < m_tempSnapPoints1.Count; i++)
+        {
+            if (m_manualSnapPoint >= 0 && i != m_manualSnapPoint) continue;
+            foreach (var near in m_tempSnapPoints2)
+            {
+                float distance = Vector3.Distance(m_tempSnapPoints1[i].position, near.position);
+                if (distance > maxSnapDistance || distance >= best) continue;
+                best = distance;
+                a = m_tempSnapPoints1[i];
+                b = near;
+            }
+        }
+        return a != null;
+    }
 }

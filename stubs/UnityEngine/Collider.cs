@@ -7,6 +7,7 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         /// <summary>World-space bounds: a point at the object's position unless a kind of collider says more.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
         /// <summary>The world bounds of a local box under this object's transform.</summary>
         internal static Bounds WorldBounds(Transform transform, Bounds local)

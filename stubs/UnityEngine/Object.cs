@@ -241,6 +241,7 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
+        public SceneManagement.Scene scene => default;
         public bool CompareTag(string t) => tag == t;
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;

@@ -1,4 +1,5 @@
 // Stand-in for Unity's Rigidbody: its velocity, data only.
+// Stand-in for Unity's Rigidbody.
 namespace UnityEngine
 {
     public class Rigidbody : Component

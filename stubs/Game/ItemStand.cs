@@ -1,0 +1,10 @@
+// Stand-in for the game's ItemStand: how it stands and where its item hangs.
+using UnityEngine;
+
+public class ItemStand : MonoBehaviour
+{
+    public enum Orientation { Vertical, Horizontal, Standing }
+
+    public Orientation m_orientationType;
+    public Transform m_attachOther;
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's MapTable.
+using UnityEngine;
+
+public class MapTable : MonoBehaviour
+{
+}

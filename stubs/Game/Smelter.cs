@@ -1,0 +1,6 @@
+// Stand-in for the game's Smelter.
+using UnityEngine;
+
+public class Smelter : MonoBehaviour
+{
+}

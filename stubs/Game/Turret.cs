@@ -1,0 +1,6 @@
+// Stand-in for the game's Turret.
+using UnityEngine;
+
+public class Turret : MonoBehaviour
+{
+}
