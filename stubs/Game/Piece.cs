@@ -1,6 +1,7 @@
 // Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, the live comfort pieces.
 // Stand-in for the game's Piece: comfort group, target flags, creator, the set of live comfort pieces.
 // Stand-in for the game's Piece: its snap points (children tagged "snappoint"), the list of live pieces.
+// Stand-in for the game's Piece: comfort group, target flags, creator, its snap points (children tagged "snappoint"), the lists of live pieces and comfort pieces.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -11,6 +12,8 @@ public class Piece : MonoBehaviour
 
     internal static HashSet<Piece> s_allComfortPieces = new HashSet<Piece>();
     internal static int s_ghostLayer = 23;
+    private static List<Piece> s_allPieces = new List<Piece>();
+    public bool m_inCeilingOnly;
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
     public bool m_primaryTarget;
@@ -18,9 +21,9 @@ public class Piece : MonoBehaviour
     private long m_creator;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() { if (m_comfort > 0) s_allComfortPieces.Add(this); }
+    public void Awake() { s_allPieces.Add(this); if (m_comfort > 0) s_allComfortPieces.Add(this); }
 
-    private void OnDestroy() { s_allComfortPieces.Remove(this); }
+    private void OnDestroy() { s_allPieces.Remove(this); s_allComfortPieces.Remove(this); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCreator(long uid) { m_creator = uid; }
@@ -44,13 +47,6 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0;
-    private static List<Piece> s_allPieces = new List<Piece>();
-    public bool m_inCeilingOnly;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() { s_allPieces.Add(this); }
-
-    private void OnDestroy() { s_allPieces.Remove(this); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetSnapPoints(List<Transform> points)
@@ -63,7 +59,7 @@ public class Piece : MonoBehaviour
     public static void GetSnapPoints(Vector3 point, float radius, List<Transform> points, List<Piece> pieces)
     {
         foreach (var piece in s_allPieces)
-            if (piece.gameObject.layer != LayerMask.NameToLayer("ghost") && Vector3.Distance(point, piece.transform.position) < radius)
+            if (piece.gameObject.layer != s_ghostLayer && Vector3.Distance(point, piece.transform.position) < radius)
             {
                 piece.GetSnapPoints(points);
                 pieces.Add(piece);

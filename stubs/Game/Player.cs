@@ -1,6 +1,7 @@
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece) and its messages (kept, stand-in only, in m_messages).
 using System.Collections.Generic;
 // Stand-in for the game's Player: the placement ghost following the build ray and snapping to the nearest snap points.
+// Stand-in for the game's Player: the local player, its messages (kept, stand-in only, in m_messages), the placement ghost following the build ray and snapping to the nearest snap points.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -26,6 +27,7 @@ public class Player : Humanoid
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece) => false;
+
     private GameObject m_placementGhost;
     private int m_placeRotation;
     private float m_placeRotationDegrees = 22.5f;

@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-// Stand-in for Unity's Mesh: its bounds, data only.
 namespace UnityEngine
 {
     public class Mesh : Object
@@ -48,6 +47,5 @@ namespace UnityEngine
             foreach (var v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public Bounds bounds { get; set; }
     }
 }

@@ -23,9 +23,6 @@ namespace UnityEngine
             GameObject.All.Where(g => g && g.activeInHierarchy && (layerMask & 1 << g.layer) != 0)
                 .SelectMany(g => g.GetComponents<Collider>())
                 .Where(c => c.enabled && !(c.isTrigger && q == QueryTriggerInteraction.Ignore)).ToList();
-        static IEnumerable<Collider> Live(int layerMask) =>
-            GameObject.All.Where(g => g && g.activeInHierarchy && (layerMask & 1 << g.layer) != 0)
-                .SelectMany(g => g.GetComponents<Collider>()).Where(c => c.enabled).ToList();
 
         /// <summary>Where a ray enters the box (0 when it starts inside), or null when it misses within maxDistance.</summary>
         static float? Enter(Bounds b, Vector3 origin, Vector3 dir, float maxDistance, out Vector3 normal)
@@ -86,25 +83,6 @@ namespace UnityEngine
 
         static int Fill<T>(List<T> found, T[] results)
         {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = -1)
-        {
-            Vector3 dir = direction.normalized;
-            hitInfo = default;
-            foreach (Collider c in Live(layerMask))
-            {
-                float? t = Enter(c.bounds, origin, dir, maxDistance, out Vector3 normal);
-                if (t.HasValue && (hitInfo.collider == null || t.Value < hitInfo.distance))
-                    hitInfo = new RaycastHit { collider = c, distance = t.Value, normal = normal, point = origin + dir * t.Value };
-            }
-            return hitInfo.collider != null;
-        }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask)
-        {
-            var box = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(center + orientation * new Vector3((i & 1) != 0 ? halfExtents.x : -halfExtents.x, (i & 2) != 0 ? halfExtents.y : -halfExtents.y, (i & 4) != 0 ? halfExtents.z : -halfExtents.z));
-            var found = Live(mask).Where(c => c.bounds.Intersects(box)).ToList();
             int n = Mathf.Min(found.Count, results.Length);
             found.CopyTo(0, results, 0, n);
             return n;

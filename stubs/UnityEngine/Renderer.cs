@@ -1,5 +1,4 @@
 // Stand-in for Unity's Renderer: enabled, bounds and shared materials, data only; nothing is drawn.
-// Stand-in for Unity's Renderer: enabled, data only; nothing is drawn.
 namespace UnityEngine
 {
     public class Renderer : Component
@@ -23,6 +22,5 @@ namespace UnityEngine
             }
             set => _bounds = value;
         }
-        public bool enabled { get; set; } = true;
     }
 }

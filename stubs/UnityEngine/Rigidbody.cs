@@ -1,5 +1,4 @@
 // Stand-in for Unity's Rigidbody: its velocity, data only.
-// Stand-in for Unity's Rigidbody.
 namespace UnityEngine
 {
     public class Rigidbody : Component

@@ -3,9 +3,8 @@ namespace UnityEngine
 {
     public class SphereCollider : Collider
     {
-        public float radius = 0.5f;
-        public override Bounds bounds => WorldBounds(transform, new Bounds(Vector3.zero, Vector3.one * radius * 2f));
         public Vector3 center;
         public float radius = 0.5f;
+        public override Bounds bounds => WorldBounds(transform, new Bounds(center, Vector3.one * radius * 2f));
     }
 }
