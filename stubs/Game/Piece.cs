@@ -1,7 +1,4 @@
-// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, the live comfort pieces.
-// Stand-in for the game's Piece: comfort group, target flags, creator, the set of live comfort pieces.
-// Stand-in for the game's Piece: its snap points (children tagged "snappoint"), the list of live pieces.
-// Stand-in for the game's Piece: comfort group, target flags, creator, its snap points (children tagged "snappoint"), the lists of live pieces and comfort pieces.
+// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;

@@ -1,7 +1,4 @@
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece) and its messages (kept, stand-in only, in m_messages).
-using System.Collections.Generic;
-// Stand-in for the game's Player: the placement ghost following the build ray and snapping to the nearest snap points.
-// Stand-in for the game's Player: the local player, its messages (kept, stand-in only, in m_messages), the placement ghost following the build ray and snapping to the nearest snap points.
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
