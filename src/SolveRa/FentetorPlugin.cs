@@ -66,6 +66,7 @@ namespace SolveRa
             // "#switches" is stored after the first run, so the old-file check below only ever
             // happens once per settings file.
             bool firstRun = !_migrated.Contains("#switches");
+            var saved = ReadCfg(Config.ConfigFilePath);
 
             foreach (ModuleInfo module in Modules)
             {
@@ -84,6 +85,14 @@ namespace SolveRa
                     // This sub-mod was never used before, but its old config
                     // file is here, so the player had it on.
                     on.Value = true;
+                }
+                // A renamed sub-mod's switch, saved under its old title, comes over once.
+                foreach (string old in module.OldTitles)
+                {
+                    if (saved.TryGetValue(ModulesSection + "\n" + old, out string was) && bool.TryParse(was, out bool v) && FirstTime("#switch:" + old))
+                    {
+                        on.Value = v;
+                    }
                 }
 
                 _switches[module] = on;
@@ -316,6 +325,7 @@ namespace SolveRa
                 // component counted as running.
                 _running[module] = component;
                 MigrateOldSettings(module, component);
+                MigrateOldTitles(module, component);
             }
             catch (Exception ex)
             {
@@ -369,6 +379,24 @@ namespace SolveRa
                 Logger.LogInfo($"{module.Title}: copied {copied} setting(s) from {Path.GetFileName(path)}.");
             }
             Remember(module.OldGuid);
+        }
+
+        // Values saved in "[<old title> - Section]" of this file come over to the sub-mod's entries once.
+        private void MigrateOldTitles(ModuleInfo module, FentetorModule component)
+        {
+            var saved = ReadCfg(Config.ConfigFilePath);
+            foreach (string old in module.OldTitles)
+            {
+                if (!FirstTime("#title:" + old) || component.ConfigOrNull == null)
+                {
+                    continue;
+                }
+                foreach (var entry in component.ConfigOrNull.Entries.Where(e => saved.ContainsKey(old + " - " + e.Section + "\n" + e.Key)))
+                {
+                    try { entry.Entry.SetSerializedValue(saved[old + " - " + entry.Section + "\n" + entry.Key]); }
+                    catch (Exception ex) { Logger.LogWarning(module.Title + ": could not copy '" + entry.Key + "': " + ex.Message); }
+                }
+            }
         }
 
         private static Dictionary<string, string> ReadCfg(string path)
