@@ -15,10 +15,10 @@ public class HostTests : Game, IDisposable
     internal const string Gate = "host.tests.gate.";
     const string S = FentetorPlugin.ModulesSection;
     readonly StringWriter Log = new StringWriter();
-    readonly TextWriter Stdout = Console.Out;
+    readonly TextWriter Stdout = System.Console.Out;
 
-    public HostTests() => Console.SetOut(Log);
-    void IDisposable.Dispose() { Console.SetOut(Stdout); Dispose(); }
+    public HostTests() => System.Console.SetOut(Log);
+    void IDisposable.Dispose() { System.Console.SetOut(Stdout); Dispose(); }
 
     [Fact]
     public void StartBindsSwitchesAndRunsModules()
@@ -179,8 +179,11 @@ public class HostTests : Game, IDisposable
     {
         var host = Load("host");
         Assert.Equal(new int?[] { 1000, 999, 998, 997, 5 }, Tests.Config.Select(p => Order(p.Value)));
+        var before = host.Config.Select(p => Order(p.Value)).ToList();
         Bench("$host_order");
-        Assert.Equal(new int?[] { 1000, 999 }, host.Config.Select(p => Order(p.Value)));
+        var slider = new ConfigDefinition("Station Range - Stations", "$host_order (m)");
+        Assert.Equal(1000 - host.Config.Keys.ToList().IndexOf(slider), Order(host.Config[slider]));
+        Assert.Equal(before, host.Config.Select(p => Order(p.Value)).Take(before.Count));
     }
 
     [Fact]
