@@ -1,4 +1,4 @@
-// Stand-in for the game's BuildUi: the build menu's cached rows.
+// Stand-in for the game's BuildUi: the build menu's cached rows, whether its search field has the focus.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,9 +1,11 @@
-// Stand-in for the game's Character: the deep-snow slow of the Deep North, read while walking and on ground contact.
+// Stand-in for the game's Character: walking and running speed; the deep-snow slow of the Deep North, read while walking and on ground contact.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    public float m_walkSpeed = 2f;
+    public float m_runSpeed = 6f;
     public float m_deepSnowSlowMax;
     public Heightmap.Biome m_lastBiome;
     public Rigidbody m_body;

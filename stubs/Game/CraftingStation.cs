@@ -1,4 +1,4 @@
-// Stand-in for the game's crafting station: build range, range per upgrade level, the list of live stations.
+// Stand-in for the game's crafting station: build range, range per upgrade level, the list of live stations, the station in build range.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -16,4 +16,10 @@ public class CraftingStation : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
+
+    public float GetStationBuildRange() => m_rangeBuild;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) =>
+        m_allStations.Find(s => s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);
 }

@@ -9,4 +9,5 @@ public class Hud : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi != null && instance.m_buildUi.gameObject.activeInHierarchy;
+    public static bool InRadial() => false;
 }

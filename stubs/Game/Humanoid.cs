@@ -1,9 +1,10 @@
-// Stand-in for the game's Humanoid: its inventory.
+// Stand-in for the game's Humanoid: its inventory and the item in its right hand.
 using UnityEngine;
 
 public class Humanoid : Character
 {
     protected Inventory m_inventory = new Inventory();
+    public ItemDrop.ItemData m_rightItem;
 
     public Inventory GetInventory() => m_inventory;
 }

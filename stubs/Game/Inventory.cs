@@ -1,5 +1,6 @@
-// Stand-in for the game's Inventory: its items, counted by name, and whether they may go through a portal.
+// Stand-in for the game's Inventory: its items, counted by name, their weight, room for more, and whether they may go through a portal.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 public class Inventory
@@ -19,4 +20,7 @@ public class Inventory
         foreach (var item in m_inventory) if (item.m_shared.m_name == name) n += item.m_stack;
         return n;
     }
+
+    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1) => true;
+    public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
 }

@@ -1,7 +1,7 @@
-// Stand-in for the game's ItemDrop: an item prefab and its data (name, weight, icon, portal rules, the tool's build pieces).
+// Stand-in for the game's ItemDrop: an item prefab or an item lying in the world, to be picked up, and its data (name, weight, icon, portal rules, the tool's build pieces).
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public class ItemDrop : MonoBehaviour, Hoverable
 {
     public class ItemData
     {
@@ -9,6 +9,7 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1;
 
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
+        public float GetWeight(int worldLevel = -1) => m_shared.m_weight * m_stack;
     }
 
     public class SharedData
@@ -22,4 +23,11 @@ public class ItemDrop : MonoBehaviour
     }
 
     public ItemData m_itemData = new ItemData();
+    public bool m_autoPickup = true;
+
+    public bool IsPiece() => GetComponent<Piece>() != null;
+    public bool CanPickup(bool autoPickupDelay = true) => true;
+    public void RequestOwn() { }
+    public void Load() { }
+    public float GetHoverOffset() => 0f;
 }

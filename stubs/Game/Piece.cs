@@ -1,4 +1,4 @@
-// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces.
+// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -31,6 +31,7 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
+        public bool m_recover = true;
     }
 
     public string m_name = "";
@@ -61,5 +62,17 @@ public class Piece : MonoBehaviour
                 piece.GetSnapPoints(points);
                 pieces.Add(piece);
             }
+    }
+
+    /// <summary>The recoverable materials fall out where the piece stood, one stack each.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropResources()
+    {
+        foreach (Requirement req in m_resources)
+        {
+            if (req.m_resItem == null || !req.m_recover || req.m_amount <= 0) continue;
+            ItemDrop drop = Instantiate(req.m_resItem.gameObject, transform.position + Vector3.up, Quaternion.identity).GetComponent<ItemDrop>();
+            drop.m_itemData.m_stack = req.m_amount;
+        }
     }
 }

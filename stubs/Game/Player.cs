@@ -1,4 +1,4 @@
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages).
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -6,12 +6,23 @@ using UnityEngine;
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    private static bool m_enableAutoPickup = true;
     /// <summary>Stand-in only: every message shown to this player.</summary>
     public List<string> m_messages = new List<string>();
     private HashSet<string> m_knownRecipes = new HashSet<string>();
     private long m_playerID = 1;
     /// <summary>The piece under the crosshair; a test aims by setting it.</summary>
     public Piece m_hoveringPiece;
+    public float m_maxPlaceDistance = 5f;
+    public float m_maxInteractDistance = 5f;
+    /// <summary>The build tool's pieces while it is out (the game sets it when the hammer is equipped).</summary>
+    public PieceTable m_buildPieces;
+    public GameObject m_hovering;
+    public Character m_hoveringCreature;
+    private int m_interactMask = LayerMask.GetMask("item", "piece");
+    private bool m_noPlacementCost;
+    /// <summary>Stand-in only: the states a test puts the player in.</summary>
+    public bool m_dead, m_teleporting, m_sleeping, m_attached;
 
     private void Awake() { if (m_localPlayer == null) m_localPlayer = this; }
     private void OnDestroy() { if (m_localPlayer == this) m_localPlayer = null; }
@@ -84,4 +95,49 @@ public class Player : Humanoid
         }
         return a != null;
     }
+
+    public bool InPlaceMode() => m_buildPieces != null;
+    public bool NoCostCheat() => m_noPlacementCost;
+    public bool IsDead() => m_dead;
+    public bool IsTeleporting() => m_teleporting;
+    public bool IsSleeping() => m_sleeping;
+    public bool InCutscene() => false;
+    public bool IsAttached() => m_attached;
+    public float GetMaxCarryWeight() => 300f;
+
+    /// <summary>The thing under the camera's crosshair, when it is within reach of the player.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateHover()
+    {
+        m_hovering = null;
+        m_hoveringCreature = null;
+        if (GameCamera.instance == null) return;
+        Transform eye = GameCamera.instance.transform;
+        if (Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 50f, m_interactMask) && Vector3.Distance(hit.point, transform.position) < m_maxInteractDistance)
+            m_hovering = hit.collider.gameObject;
+    }
+
+    /// <summary>An item goes into the inventory and leaves the world.</summary>
+    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    {
+        ItemDrop item = go.GetComponent<ItemDrop>();
+        if (item == null) return false;
+        m_inventory.GetAllItems().Add(item.m_itemData);
+        Destroy(go);
+        return true;
+    }
+
+    /// <summary>Takes the hovered piece apart; its materials drop.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool RemovePiece()
+    {
+        Piece piece = GetHoveringPiece();
+        if (piece == null) return false;
+        piece.DropResources();
+        Destroy(piece.gameObject);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDamaged(HitData hit) { }
 }
