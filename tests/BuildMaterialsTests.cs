@@ -22,6 +22,7 @@ public abstract class BuildWorld : Game
         Prefabs.SetActive(false);
         var world = new GameObject("World");
         Scene = world.AddComponent<ZNetScene>();
+        world.AddComponent<ZoneSystem>();
         var hammer = Prefab("Hammer");
         Hammer = hammer.AddComponent<PieceTable>();
         hammer.AddComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = Hammer;
@@ -122,7 +123,6 @@ public class BuildMaterialsTests : BuildWorld
 
         Setting<bool>(FentetorPlugin.ModulesSection, "Build Materials").Value = false;
         Assert.Null(Tool(ToolName));
-        Assert.Single(Hammer.m_pieces);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 // Stand-in for the game's crafting station: build range, range per upgrade level, the list of live stations, the station in build range.
+// Stand-in for the game's crafting station: build range, range per upgrade level, the list of live stations, the one in range of a point (patches hook it).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -19,6 +20,7 @@ public class CraftingStation : MonoBehaviour
 
     public float GetStationBuildRange() => m_rangeBuild;
 
+    /// <summary>A station of that name whose build range reaches the point.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) =>
         m_allStations.Find(s => s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);

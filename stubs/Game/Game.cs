@@ -1,4 +1,5 @@
 // Stand-in for the game's Game: world level and pause (the pause menu pauses the single-player game).
+// Stand-in for the game's Game: the world's durability rate.
 using UnityEngine;
 
 public class Game : MonoBehaviour
@@ -9,4 +10,5 @@ public class Game : MonoBehaviour
 
     private void Awake() { instance = this; }
     public static bool IsPaused() => Menu.IsVisible();
+    public static float m_durabilityRate = 1f;
 }

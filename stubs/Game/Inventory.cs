@@ -1,4 +1,5 @@
 // Stand-in for the game's Inventory: its items, counted by name, their weight, room for more, and whether they may go through a portal.
+// Stand-in for the game's Inventory: its items, counted and taken by name, and whether they may go through a portal.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -13,6 +14,17 @@ public class Inventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsTeleportable(bool allowAllItems) =>
         !m_inventory.Exists(i => allowAllItems ? i.m_shared.m_toolTier >= 1000 : !i.m_shared.m_teleportable);
+
+    public void RemoveItem(string name, int amount)
+    {
+        foreach (var item in m_inventory.FindAll(i => i.m_shared.m_name == name))
+        {
+            int take = System.Math.Min(amount, item.m_stack);
+            item.m_stack -= take;
+            amount -= take;
+            if (item.m_stack == 0) m_inventory.Remove(item);
+        }
+    }
 
     public int CountItems(string name)
     {

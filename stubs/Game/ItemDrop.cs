@@ -1,4 +1,5 @@
 // Stand-in for the game's ItemDrop: an item prefab or an item lying in the world, to be picked up, and its data (name, weight, icon, portal rules, the tool's build pieces).
+// Stand-in for the game's ItemDrop: an item prefab and its data (name, weight, icon, portal rules, durability, the tool's build pieces).
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour, Hoverable
@@ -7,6 +8,7 @@ public class ItemDrop : MonoBehaviour, Hoverable
     {
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
+        public float m_durability = 100f;
 
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
         public float GetWeight(int worldLevel = -1) => m_shared.m_weight * m_stack;
@@ -20,6 +22,8 @@ public class ItemDrop : MonoBehaviour, Hoverable
         public float m_weight = 1f;
         public Sprite[] m_icons = new Sprite[0];
         public PieceTable m_buildPieces;
+        public bool m_useDurability;
+        public float m_useDurabilityDrain = 1f;
     }
 
     public ItemData m_itemData = new ItemData();

@@ -1,4 +1,6 @@
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages).
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (a patch hooks TryPlacePiece) and its messages (kept, stand-in only, in m_messages).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -23,6 +25,10 @@ public class Player : Humanoid
     private bool m_noPlacementCost;
     /// <summary>Stand-in only: the states a test puts the player in.</summary>
     public bool m_dead, m_teleporting, m_sleeping, m_attached;
+    private float m_stamina = 100f;
+    private bool m_noPlacementCost;
+
+    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
 
     private void Awake() { if (m_localPlayer == null) m_localPlayer = this; }
     private void OnDestroy() { if (m_localPlayer == this) m_localPlayer = null; }
@@ -32,6 +38,11 @@ public class Player : Humanoid
     public Piece GetHoveringPiece() => m_hoveringPiece;
     private void UpdateKnownRecipesList() { }
     private void UpdateAvailablePiecesList() { }
+
+    public bool HaveRequirements(Piece piece, RequirementMode mode) => m_knownRecipes.Contains(piece.m_name);
+    public float GetStamina() => m_stamina;
+    public void UseStamina(float v) => m_stamina -= v;
+    private float GetBuildStamina() => 10f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece) => false;
@@ -140,4 +151,7 @@ public class Player : Humanoid
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDamaged(HitData hit) { }
+    /// <summary>Builds the piece there, as this player's.</summary>
+    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool effects) =>
+        Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>().SetCreator(GetPlayerID());
 }

@@ -1,4 +1,5 @@
 // Stand-in for the game's Vagon.
+// Stand-in for the game's Vagon (cart).
 using UnityEngine;
 
 public class Vagon : MonoBehaviour

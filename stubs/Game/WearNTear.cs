@@ -1,4 +1,5 @@
 // Stand-in for the game's WearNTear: health, wetness from rain or water, wear, repair; the live list of pieces, their material and their snow objects, shown from the snow buildup.
+// Stand-in for the game's WearNTear: health, wetness from rain or water, wear, removal; the live list of pieces, their material and their snow objects, shown from the snow buildup.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -9,6 +10,13 @@ public class WearNTear : MonoBehaviour
     private float m_healthNow;
     /// <summary>Rain falls on the piece and no roof covers it.</summary>
     private bool m_rainWet;
+
+    /// <summary>Takes the piece down; it drops its materials unless told not to.</summary>
+    public void Remove(bool blockDrop = false)
+    {
+        if (!blockDrop) GetComponent<Piece>()?.DropResources();
+        Destroy(gameObject);
+    }
 
     public float GetHealthPercentage() => m_healthNow / m_health;
 
