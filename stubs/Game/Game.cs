@@ -1,5 +1,4 @@
-// Stand-in for the game's Game: world level and pause (the pause menu pauses the single-player game).
-// Stand-in for the game's Game: the world's durability rate.
+// Stand-in for the game's Game: world level, pause (the pause menu pauses the single-player game), durability rate.
 using UnityEngine;
 
 public class Game : MonoBehaviour

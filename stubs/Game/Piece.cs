@@ -1,6 +1,7 @@
 // Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials.
 // Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces.
 // Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, snap points, dropped materials, comfort group, target flags, the creator that marks a player-built piece, the live comfort pieces.
+// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, dropped materials, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -50,12 +51,6 @@ public class Piece : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanBeRemoved() => true;
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
-
-    /// <summary>The child points tagged "snappoint" that pieces line up on.</summary>
-    public void GetSnapPoints(List<Transform> points)
-    {
-        foreach (Transform child in transform) if (child.CompareTag("snappoint")) points.Add(child);
-    }
 
     /// <summary>Drops the materials the piece cost where it stands.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

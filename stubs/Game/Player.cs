@@ -1,6 +1,7 @@
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages).
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (a patch hooks TryPlacePiece) and its messages (kept, stand-in only, in m_messages).
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
