@@ -55,7 +55,7 @@ public class WoodSwapTests : BuildWorld
         if (bench) Object.Instantiate(_bench, Vector3.zero, Quaternion.identity);
         var hammer = new ItemDrop.ItemData();
         hammer.m_shared.m_useDurability = true;
-        AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_rightItem")(Player) = hammer;
+        Player.m_rightItem = hammer;
         return hammer;
     }
 

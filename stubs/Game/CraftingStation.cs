@@ -1,5 +1,4 @@
-// Stand-in for the game's crafting station: build range, range per upgrade level, the list of live stations, the station in build range.
-// Stand-in for the game's crafting station: build range, range per upgrade level, the list of live stations, the one in range of a point (patches hook it).
+// Stand-in for the game's crafting station: build range, range per upgrade level, the list of live stations, the station in build range (patches hook it).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;

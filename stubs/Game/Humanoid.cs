@@ -6,8 +6,6 @@ public class Humanoid : Character
     protected Inventory m_inventory = new Inventory();
     public ItemDrop.ItemData m_rightItem;
 
-    protected ItemDrop.ItemData m_rightItem;
-
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
 }

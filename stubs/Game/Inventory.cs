@@ -1,5 +1,4 @@
-// Stand-in for the game's Inventory: its items, counted by name, their weight, room for more, and whether they may go through a portal.
-// Stand-in for the game's Inventory: its items, counted and taken by name, and whether they may go through a portal.
+// Stand-in for the game's Inventory: its items, counted and taken by name, their weight, room for more, and whether they may go through a portal.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;

@@ -1,7 +1,4 @@
 // Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials.
-// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces.
-// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, snap points, dropped materials, comfort group, target flags, the creator that marks a player-built piece, the live comfort pieces.
-// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, dropped materials, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -51,14 +48,6 @@ public class Piece : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanBeRemoved() => true;
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
-
-    /// <summary>Drops the materials the piece cost where it stands.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DropResources()
-    {
-        foreach (var req in m_resources)
-            Instantiate(req.m_resItem.gameObject, transform.position + Vector3.up * 0.5f, Quaternion.identity).GetComponent<ItemDrop>().m_itemData.m_stack = req.m_amount;
-    }
 
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0;

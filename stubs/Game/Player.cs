@@ -1,7 +1,4 @@
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages).
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (a patch hooks TryPlacePiece) and its messages (kept, stand-in only, in m_messages).
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages).
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -27,7 +24,6 @@ public class Player : Humanoid
     /// <summary>Stand-in only: the states a test puts the player in.</summary>
     public bool m_dead, m_teleporting, m_sleeping, m_attached;
     private float m_stamina = 100f;
-    private bool m_noPlacementCost;
 
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
 
@@ -152,6 +148,7 @@ public class Player : Humanoid
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDamaged(HitData hit) { }
+
     /// <summary>Builds the piece there, as this player's.</summary>
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool effects) =>
         Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>().SetCreator(GetPlayerID());

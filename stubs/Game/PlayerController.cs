@@ -1,4 +1,3 @@
-// Stand-in for the game's PlayerController: whether the player's input acts (a patch hooks TakeInput).
 // Stand-in for the game's PlayerController: the look settings, and whether the player's input acts (a patch hooks TakeInput).
 using System.Runtime.CompilerServices;
 using UnityEngine;

@@ -1,5 +1,4 @@
 // Stand-in for the game's ZoneSystem: the world's global keys and the ground height (the top of the terrain colliders).
-// Stand-in for the game's ZoneSystem: the world's global keys.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,11 +16,4 @@ public class ZoneSystem : MonoBehaviour
         height = hit ? ground.point.y : 0f;
         return hit;
     }
-    private readonly HashSet<GlobalKeys> m_globalKeysEnums = new HashSet<GlobalKeys>();
-
-    private void Awake() { instance = this; }
-    private void OnDestroy() { if (instance == this) instance = null; }
-
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeysEnums.Add(key);
-    public bool GetGlobalKey(GlobalKeys key) => m_globalKeysEnums.Contains(key);
 }
