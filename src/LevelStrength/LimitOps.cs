@@ -108,6 +108,9 @@ namespace LevelStrength
         }
     }
 
+    // What a terrain click does: a plain piece of the game (called Piece, Hoe and Vanilla), or one of the new tools.
+    internal enum OpKind : byte { Piece, Hoe = Piece, Vanilla = Piece, Smooth, Slope, Raise, Reset }
+
     // One terrain operation with its own shape and parameters.
     internal sealed class OpData
     {

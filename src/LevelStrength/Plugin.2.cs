@@ -10,14 +10,8 @@ using UnityEngine;
 
 namespace LevelStrength
 {
-    // Host controls: clients simply adopt it.
-    [SynchronizationMode(AdminOnlyStrictness.Always)]
-    public class Plugin : FentetorModule
+    public partial class Plugin : FentetorModule
     {
-        public const string Guid = "fentetor.valheim.levelstrength";
-        public const string Name = "Fentetor's Level Strength";
-        public const string Version = "1.1.2";
-
         private const string TerrainToolsGuid = "Searica.Valheim.TerrainTools";
         private const float VanillaMaxLevelDelta = 8f; // TerrainComp.m_maxLevelDelta
 
@@ -44,42 +38,6 @@ namespace LevelStrength
         // only changes the outer ring beyond it.
         // When the operation has no inner circle at all (level radius 0), the slider applies
         // across the whole circle, flattening the smooth curve into a flat-topped mound.
-
-        private void MigrateConfig()
-        {
-            string oldConfigPath = Path.Combine(Paths.ConfigPath, Guid.Replace("fentetor.valheim.", "welravan.valheim.") + ".cfg");
-            if (File.Exists(Config.ConfigFilePath) || !File.Exists(oldConfigPath))
-            {
-                return;
-            }
-            File.Copy(oldConfigPath, Config.ConfigFilePath);
-            Config.Reload();
-        }
-
-        private void Awake()
-        {
-            MigrateConfig();
-            _log = Logger;
-            ConfigurationManagerAttributes hostControlled = new ConfigurationManagerAttributes { IsAdminOnly = true };
-
-            _strength = Config.Bind("Level ground", "Level strength", 0,
-                new ConfigDescription("How flat the hoe's Level ground makes things: 0 = normal (only the middle gets flat), 100 = the whole circle becomes exactly flat. " +
-                    "Set by the host, the same for everyone.",
-                    new AcceptableValueRange<int>(0, 100), hostControlled));
-            _maxHeightChange = Config.Bind("Level ground", "Max height change (m)", VanillaMaxLevelDelta,
-                new ConfigDescription("How far one spot of ground can be raised or lowered in total by levelling, in meters. " +
-                    "Normal is 8 (and only 1 for the hoe's Level ground). " +
-                    "Set by the host, the same for everyone.",
-                    new AcceptableValueRange<float>(VanillaMaxLevelDelta, 32f), hostControlled));
-            _includeCultivator = Config.Bind("Level ground", "Include cultivator", false,
-                new ConfigDescription("Also use this strength for the cultivator, which smooths the ground the same way. " +
-                    "Set by the host, the same for everyone.",
-                    null, hostControlled));
-
-            ModuleHarmony.PatchAll(typeof(DoOperationPatch));
-
-            Logger.LogInfo("Level strength slider ready.");
-        }
 
         // Prefix does the custom work and then turns m_level and m_smooth off, so the game skips
         // its own level and smooth code.

@@ -17,7 +17,7 @@ namespace LevelStrength
 	/// flat), how far any tool can move the ground, plus bigger hoe and cultivator tools with square mode, a steady outline and new hoe pieces.
 	/// </summary>
 	[SynchronizationMode(AdminOnlyStrictness.Always)]
-	public class Plugin : FentetorModule
+	public partial class Plugin : FentetorModule
 	{
 		public const string Guid = "fentetor.valheim.levelstrength";
 		public const  string Name    = "Fentetor's Terrain Tools";

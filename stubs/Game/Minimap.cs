@@ -1,4 +1,5 @@
 // Stand-in for the game's Minimap: the big map is never open here.
+// Stand-in for the game's Minimap: whether a map note is being typed.
 using UnityEngine;
 
 public class Minimap : MonoBehaviour

@@ -1,4 +1,6 @@
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece and PlacePiece), the selected piece and its ghost, and messages.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -26,6 +28,8 @@ public class Player : Humanoid
     private float m_stamina = 100f;
 
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    /// <summary>The messages shown to this player, the newest last.</summary>
+    public readonly List<string> m_messages = new List<string>();
 
     private void Awake() { if (m_localPlayer == null) m_localPlayer = this; }
     private void OnDestroy() { if (m_localPlayer == this) m_localPlayer = null; }
@@ -35,6 +39,7 @@ public class Player : Humanoid
     public Piece GetHoveringPiece() => m_hoveringPiece;
     private void UpdateKnownRecipesList() { }
     private void UpdateAvailablePiecesList() { }
+    public void Message(MessageHud.MessageType type, string msg) => m_messages.Add(msg);
 
     public bool HaveRequirements(Piece piece, RequirementMode mode) => m_knownRecipes.Contains(piece.m_name);
     public float GetStamina() => m_stamina;
@@ -152,4 +157,12 @@ public class Player : Humanoid
     /// <summary>Builds the piece there, as this player's.</summary>
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool effects) =>
         Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>().SetCreator(GetPlayerID());
+    /// <summary>The piece in hand (place mode while one is set) and its ghost; a test selects by setting them.</summary>
+    public Piece m_selectedPiece;
+    public GameObject m_placementGhost;
+    public bool InPlaceMode() => m_selectedPiece != null;
+    public Piece GetSelectedPiece() => m_selectedPiece;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool free) => Instantiate(piece.gameObject, pos, rot);
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's ZInput: buttons by name, the mouse and the sticks; the setters (SetButton, SetMouseDelta, SetSticks, SetGamepad) are stand-in only.
 using System.Collections.Generic;
+// Stand-in for the game's ZInput: the mouse wheel (stand-in only: SetMouseScrollWheel turns it for the next frame).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -36,4 +37,14 @@ public class ZInput
     public static float GetJoyLeftStickY() => s_leftStick.y;
     public static float GetJoyRightStickX() => s_rightStick.x;
     public static float GetJoyRightStickY() => s_rightStick.y;
+    private static float s_wheel;
+    private static int s_wheelFrame = -1;
+
+    /// <summary>Stand-in only: the wheel reads this value in the first frame after the call.</summary>
+    public static void SetMouseScrollWheel(float value) { s_wheel = value; s_wheelFrame = Time.frameCount; }
+
+    public static float GetMouseScrollWheel() => Internal_GetMouseScrollWheel();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static float Internal_GetMouseScrollWheel() => s_wheelFrame == Time.frameCount - 1 ? s_wheel : 0f;
 }

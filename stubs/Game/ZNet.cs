@@ -1,4 +1,5 @@
-// Stand-in for the game's network objects: a ZNetView holds one ZDO, a plain store of named values.
+// Stand-in for the game's network objects: a ZNetView holds one ZDO, a plain store of named values, and hands RPCs to the owner's copy.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -30,4 +31,21 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => IsValid() && m_zdo.m_owner == 1;
     public void ClaimOwnership() { if (IsValid()) m_zdo.m_owner = 1; }
+
+    /// <summary>Stand-in only: the owner's copy of this object on another peer; null while this peer owns it.</summary>
+    public ZNetView m_owner;
+    private readonly Dictionary<string, Action<long, object[]>> m_rpcs = new Dictionary<string, Action<long, object[]>>();
+    public bool IsOwner() => m_owner == null;
+    public void Register<T>(string name, Action<long, T> handler) => m_rpcs[name] = (sender, args) => handler(sender, (T)args[0]);
+
+    /// <summary>Runs the handler the owner's copy registered under that name, with packages copied as sent.</summary>
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        if ((m_owner ?? this).m_rpcs.TryGetValue(method, out var handler))
+            handler(0L, Array.ConvertAll(parameters, p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p));
+    }
+}
+
+public class Container : MonoBehaviour
+{
 }

@@ -1,6 +1,7 @@
 // Stand-in for Unity's Material: a name, shader keywords and float properties, data only.
 using System.Collections.Generic;
 
+// Stand-in for Unity's Material: its shader.
 namespace UnityEngine
 {
     public class Material : Object
@@ -22,5 +23,7 @@ namespace UnityEngine
         public bool HasProperty(int nameID) => _floats.ContainsKey(nameID);
         public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out float v) ? v : 0f;
         public void SetFloat(int nameID, float value) => _floats[nameID] = value;
+        public Shader shader { get; set; }
+        public Material(Shader shader) { this.shader = shader; }
     }
 }

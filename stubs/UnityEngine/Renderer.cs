@@ -1,4 +1,7 @@
 // Stand-in for Unity's Renderer: enabled, bounds and shared materials, data only; nothing is drawn.
+// Stand-in for Unity's Renderer: holds what is set; nothing is drawn.
+using UnityEngine.Rendering;
+
 namespace UnityEngine
 {
     public class Renderer : Component
@@ -22,5 +25,9 @@ namespace UnityEngine
             }
             set => _bounds = value;
         }
+        public bool enabled { get; set; } = true;
+        public Material material { get; set; }
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Unity's Shader: property names to ids.
 using System.Collections.Generic;
 
+// Stand-in for Unity's Shader: every name is found.
 namespace UnityEngine
 {
     public class Shader : Object
@@ -15,5 +16,6 @@ namespace UnityEngine
                 return id;
             }
         }
+        public static Shader Find(string name) => new Shader { name = name };
     }
 }
