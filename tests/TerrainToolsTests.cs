@@ -3,6 +3,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using HarmonyLib;
 using SolveRa;
 using UnityEngine;
 using Xunit;
@@ -34,7 +35,8 @@ public class TerrainToolsTests : Game
         new GameObject("ObjectDB").AddComponent<ObjectDB>().m_items.Add(hoe);
         new GameObject("ZNetScene").AddComponent<ZNetScene>();
         _player = new GameObject("Player").AddComponent<Player>();
-        _player.m_selectedPiece = _level;
+        _player.m_buildPieces = _hoe;
+        _hoe.m_selectedPiece = _level;
         Frames.Run();
     }
 
@@ -68,7 +70,7 @@ public class TerrainToolsTests : Game
 
     void Click(Piece piece, float x, float z)
     {
-        _player.m_selectedPiece = piece;
+        _hoe.m_selectedPiece = piece;
         _player.PlacePiece(piece, new Vector3(x, H(x, z), z), Quaternion.identity, true, false);
     }
 
@@ -184,7 +186,8 @@ public class TerrainToolsTests : Game
         var ghostOnly = new GameObject("_GhostOnly");
         ghostOnly.transform.SetParent(ghost.transform);
         ghostOnly.AddComponent<ParticleSystem>();
-        _player.m_placementGhost = ghost;
+        new GameObject("camera").AddComponent<GameCamera>();
+        Traverse.Create(_player).Field("m_placementGhost").SetValue(ghost);
         Frames.Run();
 
         var line = Object.FindObjectOfType<LineRenderer>();
@@ -241,7 +244,9 @@ public class TerrainToolsTests : Game
         World((x, z) => 0.2f * z);
         Tile(100f, (x, z) => 0.2f * z);
         TerrainComp client = Heightmap.FindHeightmap(new Vector3(100f, 0f, 0f)).GetAndCreateTerrainCompiler();
-        client.GetComponent<ZNetView>().m_owner = Object.Instantiate(client.gameObject).GetComponent<ZNetView>();
+        var view = client.GetComponent<ZNetView>();
+        view.m_ownerCopy = Object.Instantiate(client.gameObject).GetComponent<ZNetView>();
+        view.GetZDO().m_owner = 2;
         Press(KeyCode.G);
         Wheel(KeyCode.LeftShift, 1f);
         foreach (float x in new[] { 0f, 100f })
@@ -249,7 +254,7 @@ public class TerrainToolsTests : Game
             Click(_level, x, 0f);
             Click(Tool("raise"), x, -10f);
         }
-        _player.m_selectedPiece = _level;
+        _hoe.m_selectedPiece = _level;
         Wheel(KeyCode.LeftShift, -1f);
         Press(KeyCode.G);
 

@@ -1,5 +1,4 @@
 // Stand-in for the game's BuildUi: the build menu's cached rows, whether its search field has the focus.
-// Stand-in for the game's BuildUi: the build menu's cached rows and its search field.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
-// Stand-in for the game's Heightmap: its biomes.
-// Stand-in for the game's Heightmap: one square tile of ground with the heights the world made and the current ones, found by position.
+// Stand-in for the game's Heightmap: its biomes; one square tile of ground with the heights the world made and the current ones, found by position.
 using System.Collections.Generic;
 using UnityEngine;
 

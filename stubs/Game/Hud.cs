@@ -1,5 +1,4 @@
 // Stand-in for the game's Hud: the build menu it holds, shown while its object is active.
-// Stand-in for the game's Hud: the build menu it holds.
 using UnityEngine;
 
 public class Hud : MonoBehaviour
@@ -11,6 +10,4 @@ public class Hud : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi != null && instance.m_buildUi.gameObject.activeInHierarchy;
     public static bool InRadial() => false;
-
-    public static bool IsPieceSelectionVisible() => false;
 }

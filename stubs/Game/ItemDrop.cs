@@ -1,20 +1,11 @@
 // Stand-in for the game's ItemDrop: an item prefab or an item lying in the world, to be picked up, and its data (name, weight, icon, portal rules, durability, the tool's build pieces).
 // Stand-in for the game's ItemDrop: an item prefab or an item lying in the world, to be picked up, and its data (name, weight, icon, portal rules, the tool's build pieces).
-// Stand-in for the game's ItemDrop: an item prefab and its data (name, weight, icon, the tool's build pieces).
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour, Hoverable
 {
     public class ItemData
     {
-        public class SharedData
-        {
-            public string m_name = "";
-            public float m_weight = 1f;
-            public Sprite[] m_icons = new Sprite[0];
-            public PieceTable m_buildPieces;
-        }
-
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public float m_durability = 100f;
@@ -43,7 +34,4 @@ public class ItemDrop : MonoBehaviour, Hoverable
     public void RequestOwn() { }
     public void Load() { }
     public float GetHoverOffset() => 0f;
-    }
-
-    public ItemData m_itemData = new ItemData();
 }

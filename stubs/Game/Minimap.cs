@@ -1,5 +1,4 @@
 // Stand-in for the game's Minimap: the big map is never open here.
-// Stand-in for the game's Minimap: whether a map note is being typed.
 using UnityEngine;
 
 public class Minimap : MonoBehaviour

@@ -1,5 +1,3 @@
-// Stand-in for the game's ObjectDB: the item prefabs, found by name.
-using System.Collections.Generic;
 // Stand-in for the game's ObjectDB: the item prefabs, found by name, and the terrain pieces of their build tables, found by hash.
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 // Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags and the creator that marks a player-built piece.
 using UnityEngine;
 
 public class Piece : MonoBehaviour
@@ -82,9 +81,4 @@ public class Piece : MonoBehaviour
             drop.m_itemData.m_stack = req.m_amount;
         }
     }
-    private long m_creator;
-
-    public void SetCreator(long uid) => m_creator = uid;
-    public long GetCreator() => m_creator;
-    public bool IsPlacedByPlayer() => m_creator != 0;
 }

@@ -1,8 +1,12 @@
-// Stand-in for the game's PieceTable: a tool's list of build pieces.
+// Stand-in for the game's PieceTable: a tool's list of build pieces and the one chosen.
 using System.Collections.Generic;
 using UnityEngine;
 
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
+    /// <summary>Stand-in only: the chosen piece; a test chooses by setting it.</summary>
+    public Piece m_selectedPiece;
+
+    public Piece GetSelectedPiece() => m_selectedPiece;
 }

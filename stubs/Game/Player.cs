@@ -1,6 +1,7 @@
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece and PlacePiece), the selected piece and its ghost, and messages.
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (patches hook TryPlacePiece and PlacePiece), the selected piece, the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -39,7 +40,6 @@ public class Player : Humanoid
     public Piece GetHoveringPiece() => m_hoveringPiece;
     private void UpdateKnownRecipesList() { }
     private void UpdateAvailablePiecesList() { }
-    public void Message(MessageHud.MessageType type, string msg) => m_messages.Add(msg);
 
     public bool HaveRequirements(Piece piece, RequirementMode mode) => m_knownRecipes.Contains(piece.m_name);
     public float GetStamina() => m_stamina;
@@ -162,6 +162,7 @@ public class Player : Humanoid
     public GameObject m_placementGhost;
     public bool InPlaceMode() => m_selectedPiece != null;
     public Piece GetSelectedPiece() => m_selectedPiece;
+    public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool free) => Instantiate(piece.gameObject, pos, rot);

@@ -1,5 +1,4 @@
 // Stand-in for the game's TextInput: visible while its object is live and active.
-// Stand-in for the game's text input dialog.
 using UnityEngine;
 
 public class TextInput : MonoBehaviour
@@ -7,5 +6,4 @@ public class TextInput : MonoBehaviour
     public static TextInput instance;
     private void Awake() => instance = this;
     public static bool IsVisible() => instance != null && instance.isActiveAndEnabled;
-    public static bool IsVisible() => false;
 }

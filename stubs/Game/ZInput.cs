@@ -1,6 +1,5 @@
-// Stand-in for the game's ZInput: buttons by name, the mouse and the sticks; the setters (SetButton, SetMouseDelta, SetSticks, SetGamepad) are stand-in only.
+// Stand-in for the game's ZInput: buttons by name, the mouse, its wheel and the sticks; the setters (SetButton, SetMouseDelta, SetMouseScrollWheel, SetSticks, SetGamepad) are stand-in only.
 using System.Collections.Generic;
-// Stand-in for the game's ZInput: the mouse wheel (stand-in only: SetMouseScrollWheel turns it for the next frame).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -37,6 +36,7 @@ public class ZInput
     public static float GetJoyLeftStickY() => s_leftStick.y;
     public static float GetJoyRightStickX() => s_rightStick.x;
     public static float GetJoyRightStickY() => s_rightStick.y;
+
     private static float s_wheel;
     private static int s_wheelFrame = -1;
 

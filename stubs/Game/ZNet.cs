@@ -32,20 +32,15 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => IsValid() && m_zdo.m_owner == 1;
     public void ClaimOwnership() { if (IsValid()) m_zdo.m_owner = 1; }
 
-    /// <summary>Stand-in only: the owner's copy of this object on another peer; null while this peer owns it.</summary>
-    public ZNetView m_owner;
+    /// <summary>Stand-in only: the owner's copy of this object, on the peer its ZDO's owner stands for; RPCs go there.</summary>
+    public ZNetView m_ownerCopy;
     private readonly Dictionary<string, Action<long, object[]>> m_rpcs = new Dictionary<string, Action<long, object[]>>();
-    public bool IsOwner() => m_owner == null;
     public void Register<T>(string name, Action<long, T> handler) => m_rpcs[name] = (sender, args) => handler(sender, (T)args[0]);
 
     /// <summary>Runs the handler the owner's copy registered under that name, with packages copied as sent.</summary>
     public void InvokeRPC(string method, params object[] parameters)
     {
-        if ((m_owner ?? this).m_rpcs.TryGetValue(method, out var handler))
+        if ((m_ownerCopy ?? this).m_rpcs.TryGetValue(method, out var handler))
             handler(0L, Array.ConvertAll(parameters, p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p));
     }
-}
-
-public class Container : MonoBehaviour
-{
 }

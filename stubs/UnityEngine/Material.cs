@@ -1,7 +1,6 @@
-// Stand-in for Unity's Material: a name, shader keywords and float properties, data only.
+// Stand-in for Unity's Material: a name, its shader, shader keywords and float properties, data only.
 using System.Collections.Generic;
 
-// Stand-in for Unity's Material: its shader.
 namespace UnityEngine
 {
     public class Material : Object
@@ -9,7 +8,7 @@ namespace UnityEngine
         string[] _keywords = new string[0];
         Dictionary<int, float> _floats = new Dictionary<int, float>();
 
-        public Material(Shader shader) { }
+        public Material(Shader shader) { this.shader = shader; }
 
         public Material(Material source)
         {
@@ -24,6 +23,5 @@ namespace UnityEngine
         public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out float v) ? v : 0f;
         public void SetFloat(int nameID, float value) => _floats[nameID] = value;
         public Shader shader { get; set; }
-        public Material(Shader shader) { this.shader = shader; }
     }
 }

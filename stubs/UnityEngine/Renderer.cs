@@ -1,5 +1,4 @@
-// Stand-in for Unity's Renderer: enabled, bounds and shared materials, data only; nothing is drawn.
-// Stand-in for Unity's Renderer: holds what is set; nothing is drawn.
+// Stand-in for Unity's Renderer: enabled, bounds, materials and shadows, data only; nothing is drawn.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -25,7 +24,6 @@ namespace UnityEngine
             }
             set => _bounds = value;
         }
-        public bool enabled { get; set; } = true;
         public Material material { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;

@@ -1,7 +1,6 @@
-// Stand-in for Unity's Shader: property names to ids.
+// Stand-in for Unity's Shader: property names to ids; every shader name is found.
 using System.Collections.Generic;
 
-// Stand-in for Unity's Shader: every name is found.
 namespace UnityEngine
 {
     public class Shader : Object
