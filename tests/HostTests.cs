@@ -178,7 +178,7 @@ public class HostTests : Game, IDisposable
     public void SettingsAreOrderedAsBound()
     {
         var host = Load("host");
-        Assert.Equal(new int?[] { 1000, 999, 998, 997, 5 }, Tests.Config.Select(p => Order(p.Value)));
+        Assert.Equal(new int?[] { 1000, 999, 998, 997, 5, 995 }, Tests.Config.Select(p => Order(p.Value)));
         var before = host.Config.Select(p => Order(p.Value)).ToList();
         Bench("$host_order");
         var slider = new ConfigDefinition("Station Range - Stations", "$host_order (m)");
@@ -251,6 +251,7 @@ public class Probe : FentetorModule
     {
         Value = Config.Bind("General", "Value", 1, "A value.");
         Other = Config.Bind("General", "Other", 1, new ConfigDescription("Placed.", null, new ConfigurationManagerAttributes { Order = 5 }));
+        Config.Bind("General", "Third", 1, new ConfigDescription("Numbered.", null, new ConfigurationManagerAttributes()));
         (First, Again) = (FirstTime("tip"), FirstTime("tip"));
         if (SwitchOffReplaced(Rival.Guid, null)) ReportReplacedMod("Rival");
     }
