@@ -1,4 +1,5 @@
 // Stand-in for the game's WearNTear: health, wetness from rain or water, wear, repair, removal; the live list of pieces, their material and their snow objects, shown from the snow buildup.
+// Stand-in for the game's WearNTear: health, wetness from rain or water, wear, repair; the live list of pieces, their material and their snow objects, shown from the snow buildup; support as plain data.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -49,6 +50,12 @@ public class WearNTear : MonoBehaviour
     private void OnDestroy() => s_allInstances.Remove(this);
 
     public static List<WearNTear> GetAllInstances() => s_allInstances;
+
+    /// <summary>Support: what the piece has, the most its material can have, the least it needs to stand (data a test sets).</summary>
+    public float m_support = 100f, m_maxSupport = 100f, m_minSupport = 10f;
+    public float GetSupport() => m_support;
+    public float GetMaxSupport() => m_maxSupport;
+    public float GetMinSupport() => m_minSupport;
 
     /// <summary>The snow objects are shown while the buildup is past a quarter, hidden otherwise.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
