@@ -1,7 +1,4 @@
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (a patch hooks TryPlacePiece and PlacePiece), the selected piece and its ghost, and messages.
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, placing (patches hook TryPlacePiece and PlacePiece), the selected piece, the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (patches hook TryPlacePiece and PlacePiece), the selected piece, the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -29,8 +26,6 @@ public class Player : Humanoid
     private float m_stamina = 100f;
 
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
-    /// <summary>The messages shown to this player, the newest last.</summary>
-    public readonly List<string> m_messages = new List<string>();
 
     private void Awake() { if (m_localPlayer == null) m_localPlayer = this; }
     private void OnDestroy() { if (m_localPlayer == this) m_localPlayer = null; }
@@ -155,15 +150,8 @@ public class Player : Humanoid
     public void OnDamaged(HitData hit) { }
 
     /// <summary>Builds the piece there, as this player's.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool effects) =>
         Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>().SetCreator(GetPlayerID());
-    /// <summary>The piece in hand (place mode while one is set) and its ghost; a test selects by setting them.</summary>
-    public Piece m_selectedPiece;
-    public GameObject m_placementGhost;
-    public bool InPlaceMode() => m_selectedPiece != null;
-    public Piece GetSelectedPiece() => m_selectedPiece;
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool free) => Instantiate(piece.gameObject, pos, rot);
 }
