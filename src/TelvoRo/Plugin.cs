@@ -88,8 +88,8 @@ namespace TelvoRo
             //     "R turns the piece you are placing by 90 degrees (45 or 180 in the settings), Shift + R the other way."),
             // new ModuleInfo(typeof(BuildMenuMemory.Plugin), "Build Menu Memory", "fentetor.valheim.buildmenumemory",
             //     "The build menu remembers the open folder of every tab (your own Favorites folders too) and the last tab of every tool, also after a restart."),
-            // new ModuleInfo(typeof(BeamFit.Plugin), "Beam Fit", "fentetor.valheim.beamfit",
-            //     "Ashwood beams set into a Grausten wall show evenly on both sides of it, instead of half hidden or flickering."),
+            new ModuleInfo(typeof(BeamFit.Plugin), "Beam Fit", "fentetor.valheim.beamfit",
+                "Ashwood beams set into a Grausten wall show evenly on both sides of it, instead of half hidden or flickering."),
             new ModuleInfo(typeof(BuildCamera.Plugin), "Build Camera", "fentetor.valheim.buildcamera",
                 "With the hammer, hoe or cultivator at a workbench, H lets the camera fly free to build from anywhere around it; flashlight, mist clearing and pickup included."),
         };
