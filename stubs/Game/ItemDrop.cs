@@ -1,5 +1,4 @@
 // Stand-in for the game's ItemDrop: an item prefab or an item lying in the world, to be picked up, and its data (name, weight, icon, portal rules, durability, the tool's build pieces).
-// Stand-in for the game's ItemDrop: an item prefab or an item lying in the world, to be picked up, and its data (name, weight, icon, portal rules, the tool's build pieces).
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour, Hoverable
