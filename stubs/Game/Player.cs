@@ -154,10 +154,4 @@ public class Player : Humanoid
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool effects) =>
         Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>().SetCreator(GetPlayerID());
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
-    public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
-
-    /// <summary>Builds the piece there, as this player's.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool effects) =>
-        Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>().SetCreator(GetPlayerID());
 }
