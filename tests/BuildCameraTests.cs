@@ -8,17 +8,19 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 /// <summary>Build Camera: toggle, flight and leash, building and removing at the camera, light and mist, pickup, stops, Atze's mod.</summary>
-public class BuildCameraTests : Game
+public class BuildCameraTests : Game, System.IDisposable
 {
     const string Gate = "buildcamera.tests.gate";
     TelvoRo.Plugin _host;
     Player _player;
     static readonly string[] Buttons = { "Forward", "Run", "Crouch", "JoyLBumper", "JoyLTrigger" };
 
-    public BuildCameraTests()
+    /// <summary>No button held and no gamepad left over for the next test.</summary>
+    void System.IDisposable.Dispose()
     {
         foreach (var b in Buttons) ZInput.SetButton(b, false);
         ZInput.SetGamepad(false);
+        Dispose();
     }
 
     ConfigEntry<T> Entry<T>(string section, string key) => (ConfigEntry<T>)_host.Config[new ConfigDefinition("Build Camera - " + section, key)];
