@@ -1,4 +1,4 @@
-// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials.
+// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials, placing data (effect, enabled, DLC, free-build key).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -18,7 +18,12 @@ public class Piece : MonoBehaviour
     private long m_creator;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() { s_allPieces.Add(this); if (m_comfort > 0) s_allComfortPieces.Add(this); }
+    public void Awake()
+    {
+        s_allPieces.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        if (m_comfort > 0) s_allComfortPieces.Add(this);
+    }
 
     private void OnDestroy() { s_allPieces.Remove(this); s_allComfortPieces.Remove(this); }
 
@@ -51,6 +56,10 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0;
+    private ZNetView m_nview;
+    public EffectList m_placeEffect = new EffectList();
+    public bool m_enabled = true;
+    public string m_dlc = "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetSnapPoints(List<Transform> points)
@@ -81,4 +90,6 @@ public class Piece : MonoBehaviour
             drop.m_itemData.m_stack = req.m_amount;
         }
     }
+    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
+        pieces.AddRange(s_allPieces.FindAll(piece => piece.gameObject.layer != s_ghostLayer && Vector3.Distance(p, piece.transform.position) < radius));
 }

@@ -104,6 +104,8 @@ public class Player : Humanoid
         return a != null;
     }
 
+    public float m_scrollAmountThreshold = 0.1f;
+
     public bool InPlaceMode() => m_buildPieces != null;
     public bool NoCostCheat() => m_noPlacementCost;
     public bool IsDead() => m_dead;

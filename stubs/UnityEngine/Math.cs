@@ -163,6 +163,7 @@ namespace UnityEngine
         public static bool operator ==(Vector3Int a, Vector3Int b) => a.Equals(b);
         public static bool operator !=(Vector3Int a, Vector3Int b) => !a.Equals(b);
         public override string ToString() => $"({x}, {y}, {z})";
+        public static Vector3Int FloorToInt(Vector3 v) => new Vector3Int(Mathf.FloorToInt(v.x), Mathf.FloorToInt(v.y), Mathf.FloorToInt(v.z));
     }
 
     public struct Vector4

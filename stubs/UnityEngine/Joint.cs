@@ -1,0 +1,7 @@
+// Stand-in for Unity's Joint.
+namespace UnityEngine
+{
+    public class Joint : Component
+    {
+    }
+}
