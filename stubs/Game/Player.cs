@@ -1,5 +1,4 @@
 // Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (patches hook TryPlacePiece and PlacePiece), the selected piece, the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (patches hook TryPlacePiece and PlacePiece), the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
