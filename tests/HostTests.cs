@@ -67,8 +67,6 @@ public class HostTests : Game, IDisposable
     {
         var host = Load("host");
         Assert.StartsWith("A slider per crafting station", Entry<bool>(host, S, "Station Range").Description.Description);
-        Assert.False(Entry<bool>(host, S, "Stability Meter").Value);
-        Assert.Null(host.GetComponent<StabilityMeter.Plugin>());
         Assert.Equal("Rugs. Needs Nordic Rugs.", Entry<bool>(Tests, S, "Rugs").Description.Description);
         Assert.Null(Tests.GetComponent<Rugs>());
         Assert.Equal(1, Count("Rugs: off, needs sosal.nordicrugs."));

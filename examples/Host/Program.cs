@@ -9,7 +9,7 @@ using UnityEngine;
 string configPath = args.Length > 0 ? args[0] : Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
 Directory.CreateDirectory(configPath);
 Paths.ConfigPath = Path.GetFullPath(configPath);
-Chainloader.Load(typeof(Jotunn.Main).Assembly, typeof(TelvoRo.Plugin).Assembly);
+Chainloader.Load(typeof(Jotunn.Main).Assembly, typeof(NordicRugs.Plugin).Assembly, typeof(TelvoRo.Plugin).Assembly);
 // The title screen, where the host shows its popups (they need about two seconds).
 var popups = new GameObject("FejdStartup", typeof(FejdStartup), typeof(UnifiedPopup)).GetComponent<UnifiedPopup>().queue;
 Frames.Run(100);

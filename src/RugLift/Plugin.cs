@@ -17,14 +17,14 @@ namespace RugLift
 {
     [BepInPlugin(Guid, Name, Version)]
     [BepInDependency(Jotunn.Main.ModGuid)]
-    [BepInDependency("belnovel.nordicrugs", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("sosal.nordicrugs", BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : FentetorModule
     {
         public const string Guid = "fentetor.valheim.ruglift";
         public const string Name = "Fentetor's Rug Lift";
         public const string Version = "1.4.1";
 
-        private const string NordicRugsGuid = "belnovel.nordicrugs";
+        private const string NordicRugsGuid = "sosal.nordicrugs";
         private const string MeshName = "NordicRugMesh";
         private const string WallSuffix = "_wall";
         private const string SidewaysSuffix = "_wall_side";

@@ -1,6 +1,7 @@
 // Stand-in for the game's ObjectDB: the item prefabs, found by name, and the terrain pieces of their build tables, found by hash.
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ObjectDB : MonoBehaviour
@@ -8,6 +9,7 @@ public class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 

@@ -1,4 +1,5 @@
 // Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials, placing data (effect, enabled, DLC, free-build key).
+// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials, removal and the ghost's invalid look.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -48,10 +49,14 @@ public class Piece : MonoBehaviour
     public bool m_repairPiece;
     public bool m_removePiece;
     public bool m_canBeRemoved = true;
+    /// <summary>A ghost drawn as invalid.</summary>
+    public bool m_invalidPlacementHeightlight;
     public bool m_canRotate = true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanBeRemoved() => true;
+
+    public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHeightlight = enabled;
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
 
     public long GetCreator() => m_creator;

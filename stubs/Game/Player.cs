@@ -1,10 +1,11 @@
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, placing (patches hook TryPlacePiece and PlacePiece), the selected piece, the placement ghost following the build ray and snapping to the nearest snap points, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, removing pieces, damage, and the states that keep it busy.
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, the selected piece, the placement ghost following the build ray and snapping to the nearest snap points, its placement status, placing (patches hook TryPlacePiece and PlacePiece) and removing, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, damage, and the states that keep it busy.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Player : Humanoid
 {
+    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon }
     public static Player m_localPlayer;
     private static bool m_enableAutoPickup = true;
     /// <summary>Stand-in only: every message shown to this player.</summary>
@@ -26,6 +27,9 @@ public class Player : Humanoid
     private float m_stamina = 100f;
 
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
+    /// <summary>Stand-in only: what the game's checks of the aimed spot say (player in the way, biome, ground, ...).</summary>
+    public PlacementStatus m_spotStatus;
 
     private void Awake() { if (m_localPlayer == null) m_localPlayer = this; }
     private void OnDestroy() { if (m_localPlayer == this) m_localPlayer = null; }
@@ -36,13 +40,22 @@ public class Player : Humanoid
     private void UpdateKnownRecipesList() { }
     private void UpdateAvailablePiecesList() { }
 
-    public bool HaveRequirements(Piece piece, RequirementMode mode) => m_knownRecipes.Contains(piece.m_name);
+    /// <summary>Known for IsKnown; to build, the piece's station must be in range.</summary>
+    public bool HaveRequirements(Piece piece, RequirementMode mode) => mode != RequirementMode.CanBuild ? m_knownRecipes.Contains(piece.m_name)
+        : piece.m_craftingStation == null || CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) != null;
     public float GetStamina() => m_stamina;
     public void UseStamina(float v) => m_stamina -= v;
     private float GetBuildStamina() => 10f;
 
+    /// <summary>Places the piece where its ghost stands, only when the ghost is valid and the station is near.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TryPlacePiece(Piece piece) => false;
+    public bool TryPlacePiece(Piece piece)
+    {
+        UpdatePlacementGhost(false);
+        if (m_placementGhost == null || m_placementStatus != PlacementStatus.Valid || !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
+        PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true, false);
+        return true;
+    }
 
     private GameObject m_placementGhost;
     private int m_placeRotation;
@@ -55,15 +68,33 @@ public class Player : Humanoid
 
     private void Update() { if (m_placementGhost != null) UpdatePlacementGhost(false); }
 
+    /// <summary>The ghost (made from the selected piece when there is none) follows the ray and snaps; then the status is judged and the ghost shown valid or not.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdatePlacementGhost(bool flashGuardStone)
+    public void UpdatePlacementGhost(bool flashGuardStone)
     {
-        if (!PieceRayTest(out var point, out _, out _, out _, out _, false)) return;
-        var ghost = m_placementGhost.transform;
-        ghost.position = point;
-        ghost.rotation = Quaternion.Euler(0, m_placeRotationDegrees * m_placeRotation, 0);
-        if (FindClosestSnapPoints(ghost, 0.5f, out var a, out var b, m_tempPieces)) ghost.position += b.position - a.position;
+        Piece selected = GetSelectedPiece();
+        if (m_placementGhost == null && selected != null)
+        {
+            ZNetView.m_forceDisableInit = true;
+            m_placementGhost = Instantiate(selected.gameObject);
+            ZNetView.m_forceDisableInit = false;
+            foreach (Transform t in m_placementGhost.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = Piece.s_ghostLayer;
+        }
+        if (m_placementGhost == null) return;
+        bool hit = PieceRayTest(out var point, out _, out _, out _, out _, false);
+        if (hit)
+        {
+            var ghost = m_placementGhost.transform;
+            ghost.position = point;
+            ghost.rotation = Quaternion.Euler(0, m_placeRotationDegrees * m_placeRotation, 0);
+            if (FindClosestSnapPoints(ghost, 0.5f, out var a, out var b, m_tempPieces)) ghost.position += b.position - a.position;
+        }
+        m_placementStatus = !hit ? PlacementStatus.Invalid
+            : Location.IsInsideNoBuildLocation(point) ? PlacementStatus.NoBuildZone : m_spotStatus;
+        SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
     }
+
+    private void SetPlacementGhostValid(bool valid) => m_placementGhost.GetComponent<Piece>()?.SetInvalidPlacementHeightlight(!valid);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
@@ -137,14 +168,15 @@ public class Player : Humanoid
         return true;
     }
 
-    /// <summary>Takes the hovered piece apart; its materials drop.</summary>
+    /// <summary>Takes the hovered piece apart when it may be removed; its WearNTear (or the piece) drops the materials.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemovePiece()
     {
         Piece piece = GetHoveringPiece();
-        if (piece == null) return false;
-        piece.DropResources();
-        Destroy(piece.gameObject);
+        if (piece == null || !piece.m_canBeRemoved || Location.IsInsideNoBuildLocation(piece.transform.position) || !piece.CanBeRemoved()) return false;
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove();
+        else { piece.DropResources(); Destroy(piece.gameObject); }
         return true;
     }
 

@@ -1,6 +1,8 @@
-// Stand-in for Jotunn's plugin and its attributes: the host's hard dependency, loaded by the start.
+// Stand-in for Jotunn's plugin and its attributes: the host's hard dependency, loaded by the start; it fires its managers' events when the game's ObjectDB and ZNetScene come up.
 using System;
 using BepInEx;
+using HarmonyLib;
+using Jotunn.Managers;
 
 namespace Jotunn
 {
@@ -10,6 +12,28 @@ namespace Jotunn
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";
         public const string Version = "2.0.0";
+        private static bool _patched;
+
+        /// <summary>Each load starts the managers afresh (stand-in: a new game process); the game hooks go in once.</summary>
+        private void Awake()
+        {
+            PrefabManager.Reset();
+            PieceManager.Reset();
+            if (_patched) return;
+            _patched = true;
+            var harmony = new Harmony(ModGuid);
+            var up = new HarmonyMethod(AccessTools.Method(typeof(Main), nameof(GameUp)));
+            harmony.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"), postfix: up);
+            harmony.Patch(AccessTools.Method(typeof(ZNetScene), "Awake"), postfix: up);
+        }
+
+        /// <summary>Once both are up: the vanilla prefabs are there, then the custom pieces are registered.</summary>
+        private static void GameUp()
+        {
+            if (ObjectDB.instance == null || ZNetScene.instance == null) return;
+            PrefabManager.VanillaPrefabsAvailable();
+            PieceManager.Instance.RegisterPieces();
+        }
     }
 }
 

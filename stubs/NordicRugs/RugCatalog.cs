@@ -1,4 +1,4 @@
-// Stand-in for Nordic Rugs' rug catalogue: each rug's prefab name and woven size; its texture is embedded as NordicRugs.Textures.<id>.png.
+// Stand-in for Nordic Rugs' rug catalogue: each rug's prefab name, woven size, name, fur flag and recipe; a texture, where a rug has one, is embedded as NordicRugs.Textures.<id>.png.
 using System.Collections.Generic;
 
 namespace NordicRugs
@@ -7,7 +7,9 @@ namespace NordicRugs
     {
         public static readonly List<Rug> All = new List<Rug>
         {
-            new Rug { PrefabName = "nr_rug_wolf", Width = 2f, Length = 3f },
+            new Rug { PrefabName = "nr_rug_wolf", Width = 2f, Length = 3f, NameEn = "Wolf rug", Fur = true, Recipe = new Dictionary<string, int> { { "WolfPelt", 2 } } },
+            new Rug { PrefabName = "nr_rug_parnu_100", Width = 2f, Length = 3f, NameEn = "Parnu rug", Recipe = new Dictionary<string, int> { { "LinenThread", 5 }, { "Coal", 1 } } },
+            new Rug { PrefabName = "nr_rug_aurora", Width = 3f, Length = 4f, NameEn = "Aurora rug", Recipe = new Dictionary<string, int> { { "LinenThread", 8 } } },
         };
     }
 }
