@@ -7,7 +7,7 @@ namespace NordicRugs
     {
         public static readonly List<Rug> All = new List<Rug>
         {
-            new Rug { PrefabName = "nr_rug_wolf", Width = 2f, Length = 3f, NameEn = "Wolf rug", Fur = true, Recipe = new Dictionary<string, int> { { "WolfPelt", 2 } } },
+            new Rug { PrefabName = "nr_rug_wolf", Width = 2f, Length = 3f, NameEn = "Grey wolf rug", Fur = true, Recipe = new Dictionary<string, int> { { "WolfPelt", 2 } } },
             new Rug { PrefabName = "nr_rug_parnu_100", Width = 2f, Length = 3f, NameEn = "Parnu rug", Recipe = new Dictionary<string, int> { { "LinenThread", 5 }, { "Coal", 1 } } },
             new Rug { PrefabName = "nr_rug_aurora", Width = 3f, Length = 4f, NameEn = "Aurora rug", Recipe = new Dictionary<string, int> { { "LinenThread", 8 } } },
         };
