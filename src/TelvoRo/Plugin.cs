@@ -42,7 +42,6 @@ namespace TelvoRo
         /// </summary>
         protected override ModuleInfo[] Modules { get; } =
         {
-            // An entry commented out: its module is not in the build yet.
             new ModuleInfo(typeof(BuildRestrictions.Plugin), "Build Restrictions", "fentetor.valheim.buildrestrictions",
                 "Choose which building rules apply, set by the host for everyone.", new[] { "com.jotunn.jotunn" }),
             new ModuleInfo(typeof(StationRange.Plugin), "Station Range", "fentetor.valheim.stationrange",
@@ -84,10 +83,10 @@ namespace TelvoRo
             new ModuleInfo(typeof(LevelStrength.Plugin), "Terrain Tools", "fentetor.valheim.levelstrength",
                 "Hoe and cultivator tools: any size (Left Shift + mouse wheel), square mode (G), a steady outline of exactly what changes, new Smooth, Slope, Raise, Lower and Reset pieces, Level ground that flattens the whole area, and more than 8 m of height.",
                 new[] { "com.jotunn.jotunn" }, oldTitles: "Level Strength"),
-            // new ModuleInfo(typeof(QuickRotate.Plugin), "Quick Rotate", "fentetor.valheim.quickrotate",
-            //     "R turns the piece you are placing by 90 degrees (45 or 180 in the settings), Shift + R the other way."),
-            // new ModuleInfo(typeof(BuildMenuMemory.Plugin), "Build Menu Memory", "fentetor.valheim.buildmenumemory",
-            //     "The build menu remembers the open folder of every tab (your own Favorites folders too) and the last tab of every tool, also after a restart."),
+            new ModuleInfo(typeof(QuickRotate.Plugin), "Quick Rotate", "fentetor.valheim.quickrotate",
+                "R turns the piece you are placing by 90 degrees (45 or 180 in the settings), Shift + R the other way."),
+            new ModuleInfo(typeof(BuildMenuMemory.Plugin), "Build Menu Memory", "fentetor.valheim.buildmenumemory",
+                "The build menu remembers the open folder of every tab (your own Favorites folders too) and the last tab of every tool, also after a restart."),
             new ModuleInfo(typeof(BeamFit.Plugin), "Beam Fit", "fentetor.valheim.beamfit",
                 "Ashwood beams set into a Grausten wall show evenly on both sides of it, instead of half hidden or flickering."),
             new ModuleInfo(typeof(BuildCamera.Plugin), "Build Camera", "fentetor.valheim.buildcamera",

@@ -1,4 +1,4 @@
-// Stand-in for the game's Humanoid: its inventory and the item in its right hand.
+// Stand-in for the game's Humanoid: its inventory and the item in its right hand, put away by HideHandItems.
 using UnityEngine;
 
 public class Humanoid : Character
@@ -8,4 +8,5 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
+    public void HideHandItems() { m_rightItem = null; }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's ItemDrop: an item prefab or an item lying in the world, to be picked up, and its data (name, weight, icon, portal rules, durability, the tool's build pieces).
+// Stand-in for the game's ItemDrop: an item prefab or an item lying in the world, to be picked up, and its data (name, weight, icon, portal rules, durability, the tool's build pieces, the drop prefab).
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour, Hoverable
@@ -8,6 +8,7 @@ public class ItemDrop : MonoBehaviour, Hoverable
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public float m_durability = 100f;
+        public GameObject m_dropPrefab;
 
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
         public float GetWeight(int worldLevel = -1) => m_shared.m_weight * m_stack;

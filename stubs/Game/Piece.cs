@@ -1,5 +1,4 @@
-// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials, placing data (effect, enabled, DLC, free-build key).
-// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials, removal and the ghost's invalid look.
+// Stand-in for the game's Piece: name, icon, category, costs, station, tool flags, whether it turns, comfort group, target flags, the creator that marks a player-built piece, its snap points (children tagged "snappoint"), the live pieces and comfort pieces, the drop of its materials, placing data (effect, enabled, DLC, free-build key), removal and the ghost's invalid look.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;

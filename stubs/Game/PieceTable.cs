@@ -1,4 +1,4 @@
-// Stand-in for the game's PieceTable: a tool's list of build pieces and the one chosen.
+// Stand-in for the game's PieceTable: a tool's list of build pieces and the one chosen, and (stand-in only) the folders of each build menu tab.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,4 +9,6 @@ public class PieceTable : MonoBehaviour
     public Piece m_selectedPiece;
 
     public Piece GetSelectedPiece() => m_selectedPiece;
+    /// <summary>Stand-in only: one entry a tab, the names of its folders.</summary>
+    public List<string[]> m_folders = new List<string[]>();
 }

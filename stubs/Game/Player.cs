@@ -1,4 +1,4 @@
-// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, the selected piece, the placement ghost following the build ray and snapping to the nearest snap points, its placement status, placing (patches hook TryPlacePiece and PlacePiece) and removing, and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, damage, and the states that keep it busy.
+// Stand-in for the game's Player: the local player, known pieces, the hovered piece, stamina, the selected piece, the placement ghost following the build ray, turned by rotation steps and snapping to the nearest snap points, its placement status, placing (patches hook TryPlacePiece and PlacePiece) and removing, the Hide button, its custom data and its messages (kept, stand-in only, in m_messages); reach, hover, pickup, damage, and the states that keep it busy.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -57,16 +57,21 @@ public class Player : Humanoid
         return true;
     }
 
-    private GameObject m_placementGhost;
-    private int m_placeRotation;
-    private float m_placeRotationDegrees = 22.5f;
+    public GameObject m_placementGhost;
+    public int m_placeRotation;
+    public float m_placeRotationDegrees = 22.5f;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     private int m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
     private int m_manualSnapPoint = -1;
     private List<Transform> m_tempSnapPoints1 = new List<Transform>();
     private List<Transform> m_tempSnapPoints2 = new List<Transform>();
     private List<Piece> m_tempPieces = new List<Piece>();
 
-    private void Update() { if (m_placementGhost != null) UpdatePlacementGhost(false); }
+    private void Update()
+    {
+        if (this == m_localPlayer && ZInput.GetButtonDown("Hide")) HideHandItems();
+        if (m_placementGhost != null) UpdatePlacementGhost(false);
+    }
 
     /// <summary>The ghost (made from the selected piece when there is none) follows the ray and snaps; then the status is judged and the ghost shown valid or not.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
