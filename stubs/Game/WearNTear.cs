@@ -1,5 +1,4 @@
-// Stand-in for the game's WearNTear: health, wetness from rain or water, wear, repair, removal; the live list of pieces, their material and their snow objects, shown from the snow buildup.
-// Stand-in for the game's WearNTear: health, wetness from rain or water, wear, repair; the live list of pieces, their material and their snow objects, shown from the snow buildup; support as plain data.
+// Stand-in for the game's WearNTear: health, wetness from rain or water, wear, repair, removal; the live list of pieces, their material and their snow objects, shown from the snow buildup; support as plain data.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
