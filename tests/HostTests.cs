@@ -26,8 +26,10 @@ public class HostTests : Game, IDisposable
         var host = Start();
         Assert.True(File.Exists(CfgPath));
         var switches = host.Config.Keys.Where(k => k.Section == FentetorPlugin.ModulesSection).ToList();
-        Assert.NotEmpty(switches);
-        Assert.All(host.GetComponents<FentetorModule>(), m => Assert.True(m.enabled));
+        var running = host.GetComponents<FentetorModule>();
+        // Every module runs but Stability Meter (off by default) and Rug Lift (Nordic Rugs is not loaded).
+        Assert.Equal(switches.Count - 2, running.Length);
+        Assert.All(running, m => Assert.True(m.enabled && host.IsRunning(m.GetType())));
     }
 
     static void Gates(params string[] gates) { foreach (var g in gates) Chainloader.PluginInfos[Gate + g] = new PluginInfo(); }
