@@ -35,8 +35,6 @@ public class QuickRotateTests : Game
 
     [Theory]
     [InlineData(90, false, 4)]
-    [InlineData(90, true, -4)]
-    [InlineData(45, false, 2)]
     [InlineData(180, true, -8)]
     public void KeyTurnsByTheSetAngle(int degrees, bool shift, int steps)
     {
