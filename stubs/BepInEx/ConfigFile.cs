@@ -209,7 +209,7 @@ namespace BepInEx.Configuration
                 value = (T)Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                var args = new SettingChangedEventArgs(this);
+                var args = new SettingChangedEventArgs();
                 SettingChanged?.Invoke(this, args);
                 File.OnSettingChanged(args);
             }
@@ -222,11 +222,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-        public ConfigEntryBase ChangedSetting { get; }
-    }
+    public sealed class SettingChangedEventArgs : EventArgs { }
 
     /// <summary>Setting values to and from the file's text, in the invariant culture.</summary>
     internal static class Values

@@ -84,6 +84,5 @@ namespace BepInEx.Configuration
 
         public override string ToString() => Serialize();
         public override bool Equals(object obj) => obj is KeyboardShortcut k && k.MainKey == MainKey && k.Modifiers.SequenceEqual(Modifiers);
-        public override int GetHashCode() => MainKey.GetHashCode();
     }
 }

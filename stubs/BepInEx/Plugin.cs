@@ -40,13 +40,6 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute
-    {
-        public BepInProcess(string ProcessName) => this.ProcessName = ProcessName;
-        public string ProcessName { get; }
-    }
-
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
@@ -92,6 +85,5 @@ namespace BepInEx
 
         public bool GetKey(KeyCode key) => Input.GetKey(key);
         public bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
-        public bool GetKeyUp(KeyCode key) => Input.GetKeyUp(key);
     }
 }

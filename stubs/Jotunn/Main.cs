@@ -39,28 +39,21 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { VersionCheckOnly }
+    public enum VersionStrictness { Minor }
 
-    public enum AdminOnlyStrictness { IfOnServer, Always }
+    public enum AdminOnlyStrictness { Always }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class SynchronizationModeAttribute : Attribute
     {
-        public AdminOnlyStrictness EnforceAdminOnly { get; }
-        public SynchronizationModeAttribute(AdminOnlyStrictness enforceAdminOnly) { EnforceAdminOnly = enforceAdminOnly; }
+        public SynchronizationModeAttribute(AdminOnlyStrictness enforceAdminOnly) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }
 

@@ -10,6 +10,5 @@ namespace UnityEngine
     {
         LOD[] _lods = new LOD[0];
         public LOD[] GetLODs() => _lods;
-        public void SetLODs(LOD[] lods) => _lods = lods;
     }
 }

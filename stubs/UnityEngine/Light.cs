@@ -1,7 +1,7 @@
 // Stand-in for Unity's Light: what is set (kind, cone, reach, brightness); nothing shines.
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Spot, Point }
 
     public class Light : Behaviour
     {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Material: a name, its shader, shader keywords and float properties, data only.
+// Stand-in for Unity's Material: a name, shader keywords and float properties, data only.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -8,7 +8,7 @@ namespace UnityEngine
         string[] _keywords = new string[0];
         Dictionary<int, float> _floats = new Dictionary<int, float>();
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
 
         public Material(Material source)
         {
@@ -22,6 +22,5 @@ namespace UnityEngine
         public bool HasProperty(int nameID) => _floats.ContainsKey(nameID);
         public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out float v) ? v : 0f;
         public void SetFloat(int nameID, float value) => _floats[nameID] = value;
-        public Shader shader { get; set; }
     }
 }

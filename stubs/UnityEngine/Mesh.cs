@@ -1,6 +1,5 @@
 // Stand-in for Unity's Mesh: vertices, triangles per submesh and bounds, data only. Every change swaps in new arrays, so an Instantiate copy stays apart.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -22,12 +21,6 @@ namespace UnityEngine
         {
             get => _submeshes.Length;
             set { var s = new int[value][]; for (int i = 0; i < value; i++) s[i] = i < _submeshes.Length ? _submeshes[i] : new int[0]; _submeshes = s; }
-        }
-
-        public int[] triangles
-        {
-            get => _submeshes.SelectMany(s => s).ToArray();
-            set { _submeshes = new[] { (int[])value.Clone() }; }
         }
 
         public int[] GetTriangles(int submesh) => (int[])_submeshes[submesh].Clone();

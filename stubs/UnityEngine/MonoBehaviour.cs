@@ -13,19 +13,10 @@ namespace UnityEngine
         internal readonly float Seconds;
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
-    public class WaitForSecondsRealtime : WaitForSeconds { public WaitForSecondsRealtime(float s) : base(s) { } }
-    public class WaitForEndOfFrame : YieldInstruction { }
-    public class WaitForFixedUpdate : YieldInstruction { }
-    public class WaitUntil : YieldInstruction
-    {
-        internal readonly Func<bool> Predicate;
-        public WaitUntil(Func<bool> predicate) { Predicate = predicate; }
-    }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
-        internal MonoBehaviour Owner;
         internal object Waiting;
         internal float WaitUntilTime;
         internal bool Done;
@@ -36,7 +27,6 @@ namespace UnityEngine
             while (!Done)
             {
                 if (Waiting is WaitForSeconds w) { if (Time.time < WaitUntilTime) return; }
-                else if (Waiting is WaitUntil u) { if (!u.Predicate()) return; }
                 else if (Waiting is Coroutine c) { if (!c.Done) return; }
                 Waiting = null;
                 IEnumerator top = Stack.Peek();
@@ -53,7 +43,6 @@ namespace UnityEngine
                 if (y is IEnumerator nested) { Stack.Push(nested); continue; }
                 Waiting = y;
                 if (y is WaitForSeconds ws) WaitUntilTime = Time.time + ws.Seconds;
-                if (y is WaitUntil wu && wu.Predicate()) { Waiting = null; continue; }
                 return;
             }
         }
@@ -71,21 +60,13 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var c = new Coroutine { Owner = this };
+            var c = new Coroutine();
             c.Stack.Push(routine);
             Coroutines.Add(c);
             c.Step();
             return c;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)Lifecycle.Find(GetType(), methodName).Invoke(this, null));
-        public void StopCoroutine(Coroutine c) { if (c != null) { c.Done = true; Coroutines.Remove(c); } }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in Coroutines.Where(c => c.Stack.Contains(routine)).ToList()) StopCoroutine(c); }
         public void StopAllCoroutines() { foreach (var c in Coroutines.ToList()) c.Done = true; Coroutines.Clear(); }
-
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-        IEnumerator InvokeLater(string methodName, float time) { yield return new WaitForSeconds(time); Lifecycle.Call(this, methodName); }
-        public void CancelInvoke() { }
-        public static void print(object message) => Debug.Log(message);
 
         internal override void DestroyComponent()
         {
@@ -173,9 +154,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float realtimeSinceStartup { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 
@@ -183,17 +162,11 @@ namespace UnityEngine
     {
         /// <summary>Settable here: a test or the example chooses a batch run.</summary>
         public static bool isBatchMode { get; set; }
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
-        public static string version => "0.0.0";
     }
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine("[Info   :   Unity Log] " + message);
         public static void LogWarning(object message) => System.Console.WriteLine("[Warning:   Unity Log] " + message);
-        public static void LogError(object message) => System.Console.WriteLine("[Error  :   Unity Log] " + message);
         public static void LogException(Exception e) => System.Console.WriteLine("[Error  :   Unity Log] " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float duration = 0f) { }
     }
 }

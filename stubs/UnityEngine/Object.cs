@@ -8,8 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -19,7 +18,6 @@ namespace UnityEngine
         string _name = "";
 
         public virtual string name { get => _name; set => _name = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().Name + ")";
         public override int GetHashCode() => _id;
@@ -58,7 +56,6 @@ namespace UnityEngine
             T copy = (T)Clone(original, parent, false, position, rotation);
             return copy;
         }
-        public static Object Instantiate(Object original) => Clone(original, null, false);
 
         static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos = null, Quaternion? rot = null)
         {
@@ -85,7 +82,6 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sort);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object
         {
@@ -176,19 +172,12 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
         public override string name { get => _gameObject != null ? _gameObject.name : base.name; set { if (_gameObject != null) _gameObject.name = value; } }
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public bool CompareTag(string t) => _gameObject.CompareTag(t);
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => _gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => _gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => results.AddRange(_gameObject.GetComponentsInChildren<T>(false));
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => results.AddRange(_gameObject.GetComponentsInChildren<T>(includeInactive));
         public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string method, object value = null) => _gameObject.SendMessage(method, value);
 
         internal virtual void DestroyComponent()
         {
@@ -221,7 +210,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -244,10 +232,8 @@ namespace UnityEngine
         public SceneManagement.Scene scene => default;
         public bool CompareTag(string t) => tag == t;
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -297,11 +283,7 @@ namespace UnityEngine
             return c;
         }
 
-        static bool Live(Component c, bool inactive) => c != null && (inactive || c.gameObject.activeInHierarchy);
-
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => Components.FirstOrDefault(t.IsInstanceOfType);
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
@@ -313,15 +295,6 @@ namespace UnityEngine
             for (Transform t = transform; t != null; t = t.parent)
                 if (includeInactive || t.gameObject.activeInHierarchy) result.AddRange(t.gameObject.Components.OfType<T>());
             return result.ToArray();
-        }
-
-        public void SendMessage(string method, object value = null)
-        {
-            foreach (var mb in Components.OfType<MonoBehaviour>().ToList())
-            {
-                var m = Lifecycle.Find(mb.GetType(), method);
-                if (m != null) m.Invoke(mb, m.GetParameters().Length == 0 ? null : new[] { value });
-            }
         }
 
         public static GameObject Find(string name) => All.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
@@ -381,14 +354,9 @@ namespace UnityEngine
         internal void ResetTree() { typeof(Transform).GetField(nameof(Children), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, new List<Transform>()); _parent = null; }
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root => _parent == null ? this : _parent.root;
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
-        public void SetSiblingIndex(int i) { if (_parent == null) return; _parent.Children.Remove(this); _parent.Children.Insert(Mathf.Clamp(i, 0, _parent.Children.Count), this); }
-        public void SetAsLastSibling() { if (_parent != null) SetSiblingIndex(_parent.Children.Count); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         internal void SetParentRaw(Transform p)
         {
@@ -426,24 +394,16 @@ namespace UnityEngine
         public Matrix4x4 localToWorldMatrix => new Matrix4x4 { c0 = TransformVector(Vector3.right), c1 = TransformVector(Vector3.up), c2 = TransformVector(Vector3.forward), c3 = position };
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
-        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-        public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
 
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 local = localPosition + localRotation * Vector3.Scale(localScale, p);
             return _parent == null ? local : _parent.TransformPoint(local);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 inParent = _parent == null ? p : _parent.InverseTransformPoint(p);
@@ -451,9 +411,7 @@ namespace UnityEngine
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
 
         public Transform Find(string path)
         {
@@ -465,8 +423,5 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string name) => Find(name);
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
-        public void DetachChildren() { foreach (var c in Children.ToList()) c.SetParent(null, true); }
     }
 }

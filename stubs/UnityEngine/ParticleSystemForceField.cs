@@ -1,7 +1,7 @@
 // Stand-in for Unity's ParticleSystemForceField: its shape and ranges, data only.
 namespace UnityEngine
 {
-    public enum ParticleSystemForceFieldShape { Sphere, Hemisphere, Cylinder, Box }
+    public enum ParticleSystemForceFieldShape { Sphere }
 
     public class ParticleSystemForceField : Behaviour
     {

@@ -4,7 +4,7 @@ using StbImageSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public class Texture : Object
     {
@@ -25,7 +25,6 @@ namespace UnityEngine
         }
 
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void Apply() { }
 
         /// <summary>What ImageConversion.LoadImage does: the texture takes the image's size and pixels.</summary>
         internal bool Load(byte[] data)
@@ -53,9 +52,6 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 }
