@@ -17,11 +17,7 @@ namespace UnityEngine
             set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); }
         }
 
-        public int subMeshCount
-        {
-            get => _submeshes.Length;
-            set { var s = new int[value][]; for (int i = 0; i < value; i++) s[i] = i < _submeshes.Length ? _submeshes[i] : new int[0]; _submeshes = s; }
-        }
+        public int subMeshCount => _submeshes.Length;
 
         public int[] GetTriangles(int submesh) => (int[])_submeshes[submesh].Clone();
 

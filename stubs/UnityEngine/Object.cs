@@ -353,7 +353,7 @@ namespace UnityEngine
 
         internal void ResetTree() { typeof(Transform).GetField(nameof(Children), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, new List<Transform>()); _parent = null; }
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
@@ -393,8 +393,8 @@ namespace UnityEngine
         }
         public Matrix4x4 localToWorldMatrix => new Matrix4x4 { c0 = TransformVector(Vector3.right), c1 = TransformVector(Vector3.up), c2 = TransformVector(Vector3.forward), c3 = position };
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
