@@ -7,7 +7,7 @@ using UnityEngine;
 public class EffectArea : MonoBehaviour
 {
     [Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4 }
+    public enum Type { PlayerBase = 4 }
 
     private static List<EffectArea> s_allAreas = new List<EffectArea>();
     public Type m_type;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class Heightmap : MonoBehaviour
 {
-    public enum Biome { None, Meadows, Swamp, Mountain, BlackForest, Plains, AshLands, DeepNorth, Ocean, Mistlands }
+    public enum Biome { None, Meadows, Swamp, Mountain, BlackForest, Plains, AshLands, DeepNorth, Mistlands }
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     public int m_width = 64;
     public float m_scale = 1f;

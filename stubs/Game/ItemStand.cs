@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class ItemStand : MonoBehaviour
 {
-    public enum Orientation { Vertical, Horizontal, Standing }
+    public enum Orientation { Vertical, Standing }
 
     public Orientation m_orientationType;
     public Transform m_attachOther;

@@ -30,7 +30,7 @@ public class Piece : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCreator(long uid) { m_creator = uid; }
 
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
+    public enum PieceCategory { Misc, BuildingWorkbench, Furniture }
 
     public class Requirement
     {
@@ -58,7 +58,6 @@ public class Piece : MonoBehaviour
     public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHeightlight = enabled;
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
 
-    public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0;
     private ZNetView m_nview;
     public EffectList m_placeEffect = new EffectList();

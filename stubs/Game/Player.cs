@@ -23,10 +23,10 @@ public class Player : Humanoid
     private int m_interactMask = LayerMask.GetMask("item", "piece");
     private bool m_noPlacementCost;
     /// <summary>Stand-in only: the states a test puts the player in.</summary>
-    public bool m_dead, m_teleporting, m_sleeping, m_attached;
+    public bool m_dead, m_teleporting, m_sleeping;
     private float m_stamina = 100f;
 
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum RequirementMode { CanBuild, IsKnown }
     private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     /// <summary>Stand-in only: what the game's checks of the aimed spot say (player in the way, biome, ground, ...).</summary>
     public PlacementStatus m_spotStatus;
@@ -148,7 +148,7 @@ public class Player : Humanoid
     public bool IsTeleporting() => m_teleporting;
     public bool IsSleeping() => m_sleeping;
     public bool InCutscene() => false;
-    public bool IsAttached() => m_attached;
+    public bool IsAttached() => false;
     public float GetMaxCarryWeight() => 300f;
 
     /// <summary>The thing under the camera's crosshair, when it is within reach of the player.</summary>

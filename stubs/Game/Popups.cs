@@ -18,12 +18,10 @@ public class PopupBase
 
 public class WarningPopup : PopupBase
 {
-    public readonly Action okButtonAction;
     public WarningPopup(string header, string text, Action okButtonAction, bool centerText = true)
     {
         this.header = header;
         this.text = text;
-        this.okButtonAction = okButtonAction;
     }
 }
 

@@ -10,9 +10,7 @@ public class ZDO
     /// <summary>Stand-in: 1 is this client, any other id another peer.</summary>
     public long m_owner = 1;
     public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out var v) ? (bool)v : defaultValue;
-    public float GetFloat(string name, float defaultValue = 0f) => m_values.TryGetValue(name, out var v) ? (float)v : defaultValue;
     public void Set(string name, bool value) => m_values[name] = value;
-    public void Set(string name, float value) => m_values[name] = value;
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out var v) ? v : defaultValue;
     public void Set(int hash, float value) => m_floats[hash] = value;
 }
