@@ -125,8 +125,6 @@ namespace UnityEngine
                 Time.deltaTime = deltaTime;
                 Time.unscaledDeltaTime = deltaTime;
                 Time.time += deltaTime;
-                Time.unscaledTime += deltaTime;
-                Time.realtimeSinceStartup += deltaTime;
                 Time.frameCount++;
                 var live = Live();
                 foreach (var mb in live) if (!mb.started && Alive(mb)) { mb.started = true; Lifecycle.Call(mb, "Start"); }
@@ -152,9 +150,7 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 0.02f;
-        public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
