@@ -3,7 +3,7 @@ using SolveRa;
 using UnityEngine;
 using Xunit;
 
-public class BeamFitTests : Game
+public class BeamFitTests : GameTest
 {
     /// <summary>A 2 x 2 m wall, 0.4 m thick, at the origin facing z; and where a beam placed 0.15 m off its middle ends up.</summary>
     static float PlacedZ(Player player, string wallName, string beamName)

@@ -8,7 +8,7 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 /// <summary>Build Camera: toggle, flight and leash, building and removing at the camera, light and mist, pickup, stops, Atze's mod.</summary>
-public class BuildCameraTests : Game, System.IDisposable
+public class BuildCameraTests : GameTest, System.IDisposable
 {
     const string Gate = "buildcamera.tests.gate";
     TelvoRo.Plugin _host;

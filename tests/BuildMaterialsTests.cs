@@ -10,7 +10,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>A small game world: prefabs, the hammer with its repair tool, a player, built pieces and chests.</summary>
-public abstract class BuildWorld : Game
+public abstract class BuildWorld : GameTest
 {
     protected readonly GameObject Prefabs = new GameObject("Prefabs");
     protected readonly ZNetScene Scene;

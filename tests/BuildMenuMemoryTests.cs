@@ -4,7 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
-public class BuildMenuMemoryTests : Game
+public class BuildMenuMemoryTests : GameTest
 {
     static readonly AccessTools.FieldRef<BuildUi, int> Tab = AccessTools.FieldRefAccess<BuildUi, int>("m_currentPieceList");
     static readonly AccessTools.FieldRef<BuildUi, int> Tag = AccessTools.FieldRefAccess<BuildUi, int>("m_currentTagId");

@@ -6,7 +6,7 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 /// <summary>The building tests' world: prefabs kept inactive, a player with the hammer out aiming down at a floor.</summary>
-public abstract class BuildGame : Game
+public abstract class BuildGame : GameTest
 {
     private readonly GameObject _prefabs = new GameObject("Prefabs");
 

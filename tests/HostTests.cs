@@ -9,7 +9,7 @@ using SolveRa;
 using UnityEngine;
 using Xunit;
 
-public class HostTests : Game, IDisposable
+public class HostTests : GameTest, IDisposable
 {
     /// <summary>The test plugins below load only where a test registers their gate (a hard dependency) first.</summary>
     internal const string Gate = "host.tests.gate.";

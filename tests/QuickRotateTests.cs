@@ -2,7 +2,7 @@ using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
-public class QuickRotateTests : Game
+public class QuickRotateTests : GameTest
 {
     static void Set<T>(TelvoRo.Plugin host, string key, T value) =>
         ((ConfigEntry<T>)host.Config[new ConfigDefinition("Quick Rotate - General", key)]).Value = value;

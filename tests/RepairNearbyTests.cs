@@ -4,7 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
-public class RepairNearbyTests : Game
+public class RepairNearbyTests : GameTest
 {
     static readonly int Health = "health".GetStableHashCode();
 

@@ -9,7 +9,7 @@ using Filter = NoWeatherDamage.Plugin.Filter;
 using Object = UnityEngine.Object;
 
 /// <summary>Station Range, Station Extension Range, Comfort Range, Safe Portals, Spawn-Free Range, No Weather Damage.</summary>
-public class SmallModulesTests : Game
+public class SmallModulesTests : GameTest
 {
     TelvoRo.Plugin _host;
 

@@ -2,7 +2,7 @@ using UnityEngine;
 using Xunit;
 using static SnowUnderRoofsTests;
 
-public class SnowToggleTests : Game
+public class SnowToggleTests : GameTest
 {
     const string Section = "Snow Toggle - General";
 

@@ -5,7 +5,7 @@ using SolveRa;
 using UnityEngine;
 using Xunit;
 
-public class SnowUnderRoofsTests : Game
+public class SnowUnderRoofsTests : GameTest
 {
     const string Section = "Snow Under Roofs - General";
     static readonly int AddSnow = Shader.PropertyToID("_AddSnow");

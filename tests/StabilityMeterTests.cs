@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-public class StabilityMeterTests : Game
+public class StabilityMeterTests : GameTest
 {
     [Fact]
     public void ShowsTheAimedPiecesStabilityWhileTheHammerIsOut()

@@ -9,7 +9,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-public class TerrainToolsTests : Game
+public class TerrainToolsTests : GameTest
 {
     TelvoRo.Plugin _host;
     Player _player;

@@ -9,12 +9,12 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public abstract class Game : IDisposable
+public abstract class GameTest : IDisposable
 {
     protected readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "fentetor-tests", Guid.NewGuid().ToString("N"));
     protected string CfgPath => Path.Combine(ConfigDir, TelvoRo.Plugin.Guid + ".cfg");
 
-    protected Game()
+    protected GameTest()
     {
         Directory.CreateDirectory(ConfigDir);
         Paths.ConfigPath = ConfigDir;
