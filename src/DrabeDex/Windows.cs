@@ -23,8 +23,8 @@ internal static class Windows
         internal TMP_InputField Search { get; set; }
     }
 
-    // The modules that show windows; with none left the window closes.
-    private static readonly HashSet<GameObject> Users = new HashSet<GameObject>();
+    // The modules that show windows, one entry each (they share the host's GameObject); with none left the window closes.
+    private static readonly List<GameObject> Users = new List<GameObject>();
     private static GameObject _root;
 
     internal static bool IsOpen => _root != null;
