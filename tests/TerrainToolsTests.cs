@@ -234,8 +234,12 @@ public class TerrainToolsTests : GameTest
         Click(Tool("lower"), 20f, 0f);
         Assert.Equal(-0.05f, H(21f, 1f), 4);
 
+        Click(_level, 20f, 0f);
+        bool[] paint = AccessTools.FieldRefAccess<TerrainComp, bool[]>("m_modifiedPaint")(Heightmap.FindHeightmap(Vector3.zero).GetAndCreateTerrainCompiler());
+        Assert.Contains(true, paint);
         Click(Tool("reset"), 20f, 0f);
         Assert.Equal(0f, H(21f, 1f), 4);
+        Assert.DoesNotContain(true, paint);
     }
 
     [Fact]

@@ -207,8 +207,8 @@ namespace LevelStrength
         {
             bool[] paint = Terrain.ModifiedPaint(comp);
             if (paint == null) return;
-            int hmapWidth = Terrain.Width(comp), width = hmapWidth + 1;
-            // The paint grid uses its own vertex mapping.
+            // The paint grid is Width cells a row, one fewer than the height grid, and uses its own vertex mapping.
+            int width = Terrain.Width(comp);
             hmap.WorldToVertexMask(pos, out int cx, out int cz);
             int r = Mathf.CeilToInt(radius);
             for (int z = Math.Max(0, cz - r); z <= Math.Min(width - 1, cz + r); z++)

@@ -23,7 +23,7 @@ public class TerrainComp : MonoBehaviour
         m_levelDelta = new float[count];
         m_smoothDelta = new float[count];
         m_modifiedHeight = new bool[count];
-        m_modifiedPaint = new bool[count];
+        m_modifiedPaint = new bool[m_width * m_width]; // the paint mask: m_width cells a row
         m_nview.Register<ZPackage>("RPC_ApplyOperation", RPC_ApplyOperation);
     }
 
@@ -123,9 +123,9 @@ public class TerrainComp : MonoBehaviour
         m_hmap.WorldToVertexMask(worldPos, out int cx, out int cy);
         float r = modifier.m_paintRadius / m_hmap.m_scale;
         int n = Mathf.CeilToInt(r);
-        for (int y = Math.Max(0, cy - n); y <= Math.Min(m_width, cy + n); y++)
-            for (int x = Math.Max(0, cx - n); x <= Math.Min(m_width, cx + n); x++)
-                if (modifier.m_square || Vector2.Distance(new Vector2(cx, cy), new Vector2(x, y)) <= r) m_modifiedPaint[y * (m_width + 1) + x] = true;
+        for (int y = Math.Max(0, cy - n); y <= Math.Min(m_width - 1, cy + n); y++)
+            for (int x = Math.Max(0, cx - n); x <= Math.Min(m_width - 1, cx + n); x++)
+                if (modifier.m_square || Vector2.Distance(new Vector2(cx, cy), new Vector2(x, y)) <= r) m_modifiedPaint[y * m_width + x] = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
