@@ -363,8 +363,8 @@ namespace Schematics
                 return Refuse(player, plan.AlreadyThere > 0 ? "All of it stands there already"
                     : "None of its pieces exist in this game (mods missing?)");
 
-            // No placement cost: nothing to check.
-            if (SchematicPlacer.NoPlacementCost(player)) return true;
+            // No placement cost: no locks, stations or payment; ward and no-build zone still count.
+            bool free = SchematicPlacer.NoPlacementCost(player);
 
             HashSet<string> known = KnownRecipes(player);
             // Locked means disabled, not known, or needing a DLC that is not installed; names are
@@ -373,10 +373,10 @@ namespace Schematics
                 .Where(p => !p.m_enabled || !known.Contains(p.m_name)
                     || (p.m_dlc.Length > 0 && (DLCMan.instance == null || !DLCMan.instance.IsDLCInstalled(p.m_dlc))))
                 .Select(p => Local(p.m_name)).Distinct().ToList();
-            if (locked.Count > 0) return Refuse(player, "Not unlocked yet: " + List(locked));
+            if (!free && locked.Count > 0) return Refuse(player, "Not unlocked yet: " + List(locked));
 
             // The no-workbench world setting drops the station demand.
-            if (!ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench))
+            if (!free && !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench))
             {
                 // Stations are looked for around the player, not around the pieces.
                 Vector3 spot = player.transform.position;
@@ -393,7 +393,7 @@ namespace Schematics
             if (plan.Items.Any(i => !PrivateArea.CheckAccess(i.Pos, 0f, true, false))) return Refuse(player, "$msg_privatezone");
 
             // Paying comes last, so a refusal above never takes anything.
-            return Pay(player, plan);
+            return free || Pay(player, plan);
         }
 
         // Every material from the inventory first, then from the chests around. All checked
