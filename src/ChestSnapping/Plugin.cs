@@ -50,6 +50,8 @@ namespace ChestSnapping
 
     private static ConfigEntry<bool> _otherPieces, _floorTiles, _rugs, _fermenters, _seats, _tables, _beds, _hotTub, _machines, _portals, _bigFloors, _hanging, _sconces, _lights, _itemStands, _mapTable, _ballistas;
     private static Piece _hitPiece;
+    // One log source for the warnings below, made at the first one.
+    private static BepInEx.Logging.ManualLogSource _warnings;
     private static Vector3 _hitPoint;
     private static Transform _tile;
     // The floor roots whose snap points were near in the last pick.
@@ -321,7 +323,7 @@ namespace ChestSnapping
       }
       catch (Exception e)
       {
-        BepInEx.Logging.Logger.CreateLogSource(Name).LogWarning("No snap points for " + __instance.name + ": " + e.Message);
+        (_warnings ??= BepInEx.Logging.Logger.CreateLogSource(Name)).LogWarning("No snap points for " + __instance.name + ": " + e.Message);
       }
     }
 
@@ -540,7 +542,7 @@ namespace ChestSnapping
               _woven[tr.Property("PrefabName").GetValue<string>()] = new Vector2(tr.Property("Width").GetValue<float>(), tr.Property("Length").GetValue<float>());
             }
         }
-        catch (Exception e) { BepInEx.Logging.Logger.CreateLogSource(Name).LogWarning("Nordic Rugs sizes not read: " + e.Message); }
+        catch (Exception e) { (_warnings ??= BepInEx.Logging.Logger.CreateLogSource(Name)).LogWarning("Nordic Rugs sizes not read: " + e.Message); }
       }
       return _woven.TryGetValue(BaseRug(prefab), out size);
     }
@@ -601,7 +603,7 @@ namespace ChestSnapping
           }
         }
       }
-      catch (Exception e) { BepInEx.Logging.Logger.CreateLogSource(Name).LogWarning("Woven area of " + id + " not read: " + e.Message); }
+      catch (Exception e) { (_warnings ??= BepInEx.Logging.Logger.CreateLogSource(Name)).LogWarning("Woven area of " + id + " not read: " + e.Message); }
       finally { if (map != null) Destroy(map); }
       // The fallback is cached too, so a texture that is not found is looked for only once.
       WovenAreas[id] = area;

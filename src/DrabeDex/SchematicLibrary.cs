@@ -114,6 +114,12 @@ internal static class SchematicLibrary
         if (!File.Exists(png)) return null;
         string key = png + "|" + File.GetLastWriteTimeUtc(png).Ticks;
         if (Pictures.TryGetValue(key, out var sprite) && sprite != null) return sprite;
+        // The picture of an earlier write of this file goes, with its texture.
+        foreach (string stale in Pictures.Keys.Where(k => k.StartsWith(png + "|", StringComparison.Ordinal)).ToList())
+        {
+            if (Pictures[stale] != null) { UnityEngine.Object.Destroy(Pictures[stale].texture); UnityEngine.Object.Destroy(Pictures[stale]); }
+            Pictures.Remove(stale);
+        }
         var tex = new Texture2D(2, 2);
         if (!IconSheet.LoadPng(tex, File.ReadAllBytes(png)))
         {

@@ -118,6 +118,7 @@ internal static class SchematicPlacer
 	static GameObject _ghost;
 	static int _generation;
 	static bool _building;
+	static Material _boxMaterial;
 	static bool _pasting;
 	static bool _aimValid;
 	static bool _turnKnown;
@@ -391,7 +392,12 @@ internal static class SchematicPlacer
 		GameObject box = new GameObject("Box");
 		box.transform.SetParent(root.transform, false);
 		LineRenderer line = box.AddComponent<LineRenderer>();
-		line.material = new Material(shader);
+		// One material for every box, made with the first: a box comes with each thinned-out ghost.
+		if (_boxMaterial == null)
+		{
+			_boxMaterial = new Material(shader);
+		}
+		line.material = _boxMaterial;
 		line.startColor = line.endColor = new Color(0.2f, 0.9f, 1f, 0.85f);
 		line.startWidth = line.endWidth = 0.08f;
 		line.useWorldSpace = false;

@@ -416,12 +416,13 @@ namespace SolveRa
                     section = l.Substring(1, l.Length - 2);
                     continue;
                 }
-                // Only " = " with spaces, the way BepInEx writes values; e.g. "Enabled = true"
-                // gives key "Enabled", value "true". A repeated key keeps the last value.
-                int eq = l.IndexOf(" = ", StringComparison.Ordinal);
+                // Only " =" with a space before, the way BepInEx writes values; e.g. "Enabled = true"
+                // gives key "Enabled", value "true", and a trimmed "Name =" an empty value. A repeated
+                // key keeps the last value.
+                int eq = l.IndexOf(" =", StringComparison.Ordinal);
                 if (eq > 0)
                 {
-                    result[section + "\n" + l.Substring(0, eq).Trim()] = l.Substring(eq + 3);
+                    result[section + "\n" + l.Substring(0, eq).Trim()] = l.Substring(eq + 2).TrimStart();
                 }
             }
             return result;

@@ -59,6 +59,9 @@ public class Plugin : FentetorModule
 		_distance.SettingChanged += (_, _) => ApplyAll();
 
 		PatchModule(typeof(Plugin));
+		// Switched on with a world loaded, the scene postfix has already run: learn and apply now.
+		if (ZNetScene.instance) SceneAwake(ZNetScene.instance);
+		ApplyAll();
 	}
 
 	private static float DistanceFor(StationExtension extension)
