@@ -52,6 +52,7 @@ namespace ChestSnapping
     private static Piece _hitPiece;
     // One log source for the warnings below, made at the first one.
     private static BepInEx.Logging.ManualLogSource _warnings;
+    private static BepInEx.Logging.ManualLogSource Warnings => _warnings ??= BepInEx.Logging.Logger.CreateLogSource(Name);
     private static Vector3 _hitPoint;
     private static Transform _tile;
     // The floor roots whose snap points were near in the last pick.
@@ -323,7 +324,7 @@ namespace ChestSnapping
       }
       catch (Exception e)
       {
-        (_warnings ??= BepInEx.Logging.Logger.CreateLogSource(Name)).LogWarning("No snap points for " + __instance.name + ": " + e.Message);
+        Warnings.LogWarning("No snap points for " + __instance.name + ": " + e.Message);
       }
     }
 
@@ -542,7 +543,7 @@ namespace ChestSnapping
               _woven[tr.Property("PrefabName").GetValue<string>()] = new Vector2(tr.Property("Width").GetValue<float>(), tr.Property("Length").GetValue<float>());
             }
         }
-        catch (Exception e) { (_warnings ??= BepInEx.Logging.Logger.CreateLogSource(Name)).LogWarning("Nordic Rugs sizes not read: " + e.Message); }
+        catch (Exception e) { Warnings.LogWarning("Nordic Rugs sizes not read: " + e.Message); }
       }
       return _woven.TryGetValue(BaseRug(prefab), out size);
     }
@@ -603,7 +604,7 @@ namespace ChestSnapping
           }
         }
       }
-      catch (Exception e) { (_warnings ??= BepInEx.Logging.Logger.CreateLogSource(Name)).LogWarning("Woven area of " + id + " not read: " + e.Message); }
+      catch (Exception e) { Warnings.LogWarning("Woven area of " + id + " not read: " + e.Message); }
       finally { if (map != null) Destroy(map); }
       // The fallback is cached too, so a texture that is not found is looked for only once.
       WovenAreas[id] = area;
