@@ -262,7 +262,7 @@ namespace ChestSnapping
       if (root == null) return float.MaxValue;
       // The world height of a chest's bottom centre point, else the root's. MaxValue for no root
       // fails the comparison in ChooseSnap.
-      var centre = root.Find(Marks[1] + CentreName(Chest));
+      var centre = root.Find(Marks[Chest] + CentreName(Chest));
       return centre != null ? centre.position.y : root.position.y;
     }
 
@@ -367,15 +367,15 @@ namespace ChestSnapping
     {
       // The hot tub, the Frost Foundry and the portals keep their own points: they get ours besides.
       var prefab = Utils.GetPrefabName(root.gameObject);
-      // fits: the pieces that keep their own points and get ours besides.
-      bool hotTub = kind == Furniture && prefab == HotTub, fits = hotTub || kind == Machine && prefab == FrostFoundry || kind == Portal;
+      // keepsOwn: the pieces that keep their own points and get ours besides.
+      bool hotTub = kind == Furniture && prefab == HotTub, keepsOwn = hotTub || kind == Machine && prefab == FrostFoundry || kind == Portal;
       for (int i = 0; i < root.childCount; i++)
         if (root.GetChild(i).CompareTag("snappoint"))
         {
-          // A piece with snap points of its own gets none of ours, except those in fits. Any of
+          // A piece with snap points of its own gets none of ours, except those in keepsOwn. Any of
           // our points already present means the piece is done, which keeps a pass after Seen is
           // cleared from adding them twice.
-          if (!fits || Ours(root.GetChild(i).name)) return; // its own points, or already done
+          if (!keepsOwn || Ours(root.GetChild(i).name)) return; // its own points, or already done
         }
       Bounds box;
       // Furniture, lights and stands are measured by their model (or their colliders without one), rugs by their cloth, the rest by their colliders.
@@ -388,13 +388,13 @@ namespace ChestSnapping
       if (kind == Hanging)
       {
         // A brazier hangs by its top.
-        Add(root, mark + "chain top", new Vector3(centreX, max.y, centreZ));
+        Add(root, mark + ChainTop, new Vector3(centreX, max.y, centreZ));
         return;
       }
       if (kind == Sconce)
       {
         // A sconce goes onto a beam by its back.
-        Add(root, mark + "back plate", new Vector3(min.x, (min.y + max.y) * 0.5f, centreZ));
+        Add(root, mark + BackPlate, new Vector3(min.x, (min.y + max.y) * 0.5f, centreZ));
         return;
       }
       if (kind == Stand)
@@ -412,7 +412,7 @@ namespace ChestSnapping
         var at = box.center;
         // The back plate sits on the face opposite the front.
         at[plaque] -= face * box.extents[plaque];
-        Add(root, mark + "back plate", at);
+        Add(root, mark + BackPlate, at);
         return;
       }
       if (hotTub)
@@ -421,26 +421,26 @@ namespace ChestSnapping
         Add(root, mark + "centre", new Vector3(0, min.y, 0));
         return;
       }
-      // 1 is Chest. A chest has corners on its lid too, so its corners carry " (bottom)" or "
+      // A chest has corners on its lid too, so its corners carry " (bottom)" or "
       // (top)"; other kinds have bottom corners only, with no suffix. Edge points never carry one.
-      var edgesSuffix = kind == 1 ? " (bottom)" : "";
+      var bottomSuffix = kind == Chest ? " (bottom)" : "";
       // All at the box's bottom, so the piece is placed by its base.
       Add(root, mark + CentreName(kind), new Vector3(centreX, min.y, centreZ));
       Add(root, mark + "back edge", new Vector3(centreX, min.y, min.z));
       Add(root, mark + "front edge", new Vector3(centreX, min.y, max.z));
       Add(root, mark + "left edge", new Vector3(min.x, min.y, centreZ));
       Add(root, mark + "right edge", new Vector3(max.x, min.y, centreZ));
-      if (kind == 1) Add(root, mark + "centre (top)", new Vector3(centreX, max.y, centreZ)); // a chest can go between two floor tiles and snap on its lid
-      for (int top = 0; top < (kind == 1 ? 2 : 1); top++)
+      if (kind == Chest) Add(root, mark + "centre (top)", new Vector3(centreX, max.y, centreZ)); // a chest can go between two floor tiles and snap on its lid
+      for (int top = 0; top < (kind == Chest ? 2 : 1); top++)
       {
         var topY = top == 0 ? min.y : max.y;
         for (int dz = 0; dz < 2; dz++)
           for (int dx = 0; dx < 2; dx++)
-            Add(root, mark + (dz == 0 ? "front" : "back") + " " + (dx == 0 ? "left" : "right") + " corner" + (kind != 1 ? "" : topY == min.y ? edgesSuffix : " (top)"), new Vector3(dx == 0 ? min.x : max.x, topY, dz == 0 ? max.z : min.z));
+            Add(root, mark + (dz == 0 ? "front" : "back") + " " + (dx == 0 ? "left" : "right") + " corner" + (kind != Chest ? "" : topY == min.y ? bottomSuffix : " (top)"), new Vector3(dx == 0 ? min.x : max.x, topY, dz == 0 ? max.z : min.z));
       }
     }
 
-    private static string CentreName(int kind) { return kind == 1 ? "centre (bottom)" : "centre"; }
+    private static string CentreName(int kind) { return kind == Chest ? "centre (bottom)" : "centre"; }
 
     private static void Add(Transform root, string name, Vector3 local)
     {
@@ -499,19 +499,19 @@ namespace ChestSnapping
       // The renderers of the LODs past the first are left out.
       box = new Bounds();
       bool any = false;
-      var capping = new HashSet<Renderer>();
+      var laterLods = new HashSet<Renderer>();
       foreach (var group in root.GetComponentsInChildren<LODGroup>(false))
       {
         var lods = group.GetLODs();
         // Renderers of LOD 1 and up are collected to be skipped; LOD 0's are kept.
-        for (int i = 1; i < lods.Length; i++) foreach (var renderer in lods[i].renderers) if (renderer != null) capping.Add(renderer);
+        for (int i = 1; i < lods.Length; i++) foreach (var renderer in lods[i].renderers) if (renderer != null) laterLods.Add(renderer);
       }
       foreach (var filter in root.GetComponentsInChildren<MeshFilter>(false))
       {
         var mesh = filter.sharedMesh;
         var renderer = filter.GetComponent<MeshRenderer>();
         // Meshes without an enabled MeshRenderer are skipped.
-        if (mesh == null || renderer == null || !renderer.enabled || capping.Contains(renderer)) continue;
+        if (mesh == null || renderer == null || !renderer.enabled || laterLods.Contains(renderer)) continue;
         var bounds = mesh.bounds;
         for (int x = -1; x <= 1; x += 2)
           for (int y = -1; y <= 1; y += 2)
@@ -553,7 +553,7 @@ namespace ChestSnapping
       int i = prefab.LastIndexOf("_x", StringComparison.Ordinal);
       // "a_x12" gives "a"; "a_xl" stays as it is, since "l" is no number; an "_x" at the very
       // start is not cut.
-      return i > 0 && int.TryParse(prefab.Substring(i + 2), out int priceHundreds) ? prefab.Substring(0, i) : prefab;
+      return i > 0 && int.TryParse(prefab.Substring(i + 2), out _) ? prefab.Substring(0, i) : prefab;
     }
 
     // The woven part of a Nordic Rugs texture: the columns and rows that are at least 80 % opaque.
@@ -631,11 +631,11 @@ namespace ChestSnapping
         if (mesh == null || filter.name.IndexOf("LOD", StringComparison.OrdinalIgnoreCase) >= 0) continue; // LOD meshes left out
         var renderer = filter.GetComponent<Renderer>();
         if (renderer == null || !renderer.enabled) continue;
-        var box2 = mesh.bounds;
+        var bounds = mesh.bounds;
         for (int x = -1; x <= 1; x += 2)
           for (int z = -1; z <= 1; z += 2)
           {
-            var local = root.InverseTransformPoint(filter.transform.TransformPoint(box2.center + Vector3.Scale(box2.extents, new Vector3(x, 0, z))));
+            var local = root.InverseTransformPoint(filter.transform.TransformPoint(bounds.center + Vector3.Scale(bounds.extents, new Vector3(x, 0, z))));
             local.y = 0; // the cloth's height above the ground counts for nothing
             if (!any) { box = new Bounds(local, Vector3.zero); any = true; }
             else box.Encapsulate(local);
@@ -719,12 +719,12 @@ namespace ChestSnapping
     {
       from = null;
       to = Vector3.zero;
-      var whole = kind == Hanging; // hangs under a floor, by its top
-      var tub = !whole && Utils.GetPrefabName(ghost.gameObject) == HotTub; // anywhere over a tile: it snaps by its middle
-      var byMiddle = whole || tub;
+      var hanging = kind == Hanging; // hangs under a floor, by its top
+      var tub = !hanging && Utils.GetPrefabName(ghost.gameObject) == HotTub; // anywhere over a tile: it snaps by its middle
+      var byMiddle = hanging || tub;
       // The point placed by: "chain top" for a hanging piece, else the kind's centre (a chest's is
       // "centre (bottom)").
-      string mark = Marks[kind] + (whole ? ChainTop : CentreName(kind));
+      string mark = Marks[kind] + (hanging ? ChainTop : CentreName(kind));
       foreach (var point in points)
       {
         if (point == null || point.name != mark) continue;
@@ -733,21 +733,21 @@ namespace ChestSnapping
       }
       if (from == null) return false;
       // The ghost's reach from its centre along each side, by its points.
-      float reach = 0, reach2 = 0;
+      float reachX = 0, reachZ = 0;
       // The reaches are world distances along the ghost's local x and z, from its own points with
       // this kind's mark; they stay 0 for pieces placed by their middle.
       var centre = from.localPosition;
       foreach (var point in points)
         if (point != null && !byMiddle && point.name.StartsWith(Marks[kind], StringComparison.Ordinal))
         {
-          reach = Mathf.Max(reach, Mathf.Abs(point.localPosition.x - centre.x) * ghost.lossyScale.x);
-          reach2 = Mathf.Max(reach2, Mathf.Abs(point.localPosition.z - centre.z) * ghost.lossyScale.z);
+          reachX = Mathf.Max(reachX, Mathf.Abs(point.localPosition.x - centre.x) * ghost.lossyScale.x);
+          reachZ = Mathf.Max(reachZ, Mathf.Abs(point.localPosition.z - centre.z) * ghost.lossyScale.z);
         }
       var aim = from.position;
       Transform root = null;
       Vector3[] targets = null;
       var place = default(Vector3);
-      var ai = 0;
+      var tileStart = 0;
       float height = 0;
       foreach (var floor in Roots)
       {
@@ -758,7 +758,7 @@ namespace ChestSnapping
         for (int f = 0; f + 9 <= t.Length; f += 9)
         {
           // Near the tile's height (a hanging piece: near the floor's underside), and within the tile.
-          height = whole ? Under(floor) : t[f + 4].y;
+          height = hanging ? Under(floor) : t[f + 4].y;
           // Within 35 cm of the tile's top (of the floor's underside for a hanging piece), else
           // the next tile is tried.
           if (Mathf.Abs(local.y - height) > 0.35f) continue;
@@ -768,7 +768,7 @@ namespace ChestSnapping
           root = floor;
           targets = t;
           place = local;
-          ai = f;
+          tileStart = f;
           break;
         }
         if (root != null) break;
@@ -781,17 +781,17 @@ namespace ChestSnapping
       if (!byMiddle && Mathf.Abs(turn - quarters * 90) > 3) return false; // turned at a slant: no zone
       // An odd number of quarter turns lays the ghost's x reach along the floor's z axis, so the
       // two reaches swap.
-      if (((int)quarters & 1) == 1) { var swap = reach; reach = reach2; reach2 = swap; }
-      var across = targets[ai + 5].x;
-      var aloft = targets[ai + 8].x;
-      var along = targets[ai + 5].z;
-      var athwart = targets[ai + 8].z;
+      if (((int)quarters & 1) == 1) { var swap = reachX; reachX = reachZ; reachZ = swap; }
+      var lowX = targets[tileStart + 5].x;
+      var highX = targets[tileStart + 8].x;
+      var lowZ = targets[tileStart + 5].z;
+      var highZ = targets[tileStart + 8].z;
       // A piece placed by its middle has zero reach and no overhang, so Aligned puts its middle on
       // an edge line, a corner or the tile's middle; the others may hang 2 cm past the tile's
       // edge.
       var outside = byMiddle ? 0 : 0.02f;
-      var x = Aligned(place.x, across, aloft, reach, outside);
-      var z = Aligned(place.z, along, athwart, reach2, outside);
+      var x = Aligned(place.x, lowX, highX, reachX, outside);
+      var z = Aligned(place.z, lowZ, highZ, reachZ, outside);
       to = root.TransformPoint(new Vector3(x, height, z));
       return true;
     }
