@@ -45,9 +45,9 @@ namespace ComfortRange {
             // each group a piece can carry has a range.
             foreach( Piece.ComfortGroup kind in System.Enum.GetValues( typeof( Piece.ComfortGroup ) ) ) {
                 string group = kind == Piece.ComfortGroup.None ? "Other" : kind.ToString();
-                string kineten = Kinds.TryGetValue( kind, out string k ) ? k : ( kind == Piece.ComfortGroup.None ? "Comfort pieces without a group of their own (each kind counts once)" : $"The game's { kind } group" );
+                string label = Kinds.TryGetValue( kind, out string k ) ? k : ( kind == Piece.ComfortGroup.None ? "Comfort pieces without a group of their own (each kind counts once)" : $"The game's { kind } group" );
                 Ranges[ kind ] = Config.Bind( "Range", group + " (%)", 100, new ConfigDescription(
-                    kineten + ": how far away they still count for comfort. 100% = the game's own 10 m, 200% = 20 m.",
+                    label + ": how far away they still count for comfort. 100% = the game's own 10 m, 200% = 20 m.",
                     new AcceptableValueRange< int >( 10, 500 ) ) );
             }
 

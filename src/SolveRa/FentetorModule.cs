@@ -18,7 +18,7 @@ namespace SolveRa
         public const string CoreGuid = "fentetor.valheim.building";
 
         internal FentetorPlugin Host;
-        internal ModuleInfo Info2;
+        internal ModuleInfo Module;
 
         /// <summary>
         /// Logs through this module's own log source, so the warning carries the module's title.
@@ -33,17 +33,17 @@ namespace SolveRa
 
         /// <summary>True the very first time the given point is passed, per module.</summary>
         protected bool FirstTime(string key) =>
-            (Host ?? FentetorPlugin.StartingHost)?.FirstTime("#once:" + (Info2 ?? FentetorPlugin.StartingModule)?.Title + ":" + key) ?? false;
+            (Host ?? FentetorPlugin.StartingHost)?.FirstTime("#once:" + (Module ?? FentetorPlugin.StartingModule)?.Title + ":" + key) ?? false;
 
         /// <summary>
-        /// Built on first use and cached. If it is read before Host and Info2 are set, the starting
+        /// Built on first use and cached. If it is read before Host and Module are set, the starting
         /// host and module are used and kept from then on. A standalone host passes no title, so
         /// sections get no prefix.
         /// </summary>
         protected ModuleConfig Config => _config ??=
-            new ModuleConfig((Host ?? FentetorPlugin.StartingHost).Config, (Host ?? FentetorPlugin.StartingHost).IsStandalone ? null : (Info2 ?? FentetorPlugin.StartingModule).Title);
+            new ModuleConfig((Host ?? FentetorPlugin.StartingHost).Config, (Host ?? FentetorPlugin.StartingHost).IsStandalone ? null : (Module ?? FentetorPlugin.StartingModule).Title);
 
-        protected ManualLogSource Logger => _logger ??= BepInEx.Logging.Logger.CreateLogSource("Fentetor's " + (Info2 ?? FentetorPlugin.StartingModule)?.Title);
+        protected ManualLogSource Logger => _logger ??= BepInEx.Logging.Logger.CreateLogSource("Fentetor's " + (Module ?? FentetorPlugin.StartingModule)?.Title);
 
         /// <summary>
         /// Each module gets its own Harmony id, the namespace in lower case plus a random 32-digit

@@ -313,14 +313,14 @@ namespace SolveRa
         private void StartModule(ModuleInfo module)
         {
             // Set before AddComponent because the module's Awake runs inside that call, before
-            // Host and Info2 are assigned, and its Config and Logger look here for them.
+            // Host and Module are assigned, and its Config and Logger look here for them.
             StartingHost = this;
             StartingModule = module;
             try
             {
                 FentetorModule component = (FentetorModule)gameObject.AddComponent(module.Type);
                 component.Host = this;
-                component.Info2 = module;
+                component.Module = module;
                 // Registered before migrating, so a failure during migration still leaves the
                 // component counted as running.
                 _running[module] = component;

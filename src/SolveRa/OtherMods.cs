@@ -62,8 +62,8 @@ namespace SolveRa
             foreach (var d in Switched.ToList())
             {
                 var g = d.Substring(0, d.IndexOf('|'));
-                if (Chainloader.PluginInfos.TryGetValue(g, out var info2) && info2.Instance != null)
-                    Silence(info2.Instance);
+                if (Chainloader.PluginInfos.TryGetValue(g, out var info) && info.Instance != null)
+                    Silence(info.Instance);
             }
         }
 

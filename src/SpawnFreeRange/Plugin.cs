@@ -37,10 +37,10 @@ public class Plugin : FentetorModule
 
 	private void Awake()
 	{
-		Range[0] = Bind("Workbenches and crafting stations", 2, "Workbench, forge, artisan table, black forge, galdr table and other crafting stations (20 m in vanilla).");
-		Range[1] = Bind("Campfires and fires", 2, "Campfires (25 m in vanilla), hearths and bonfires (30 m), torches, braziers and other fires (mostly 20 m).");
-		Range[2] = Bind("Portals", 2, "Portals (20 m in vanilla, as a ball). Here a column like a workbench, so nothing spawns below a portal on a tower or a cliff either.");
-		Range[3] = Bind("Other buildings", 1f, "Everything else with a spawn-free area: beds, smelters, kilns, ovens, guard stones and more (mostly 20 m).");
+		Range[(int) Kind.Station] = Bind("Workbenches and crafting stations", 2, "Workbench, forge, artisan table, black forge, galdr table and other crafting stations (20 m in vanilla).");
+		Range[(int) Kind.Fire] = Bind("Campfires and fires", 2, "Campfires (25 m in vanilla), hearths and bonfires (30 m), torches, braziers and other fires (mostly 20 m).");
+		Range[(int) Kind.Portal] = Bind("Portals", 2, "Portals (20 m in vanilla, as a ball). Here a column like a workbench, so nothing spawns below a portal on a tower or a cliff either.");
+		Range[(int) Kind.Other] = Bind("Other buildings", 1f, "Everything else with a spawn-free area: beds, smelters, kilns, ovens, guard stones and more (mostly 20 m).");
 
 		_holder = new GameObject("Fentetor Spawn-Free Range");
 		_holder.SetActive(false);

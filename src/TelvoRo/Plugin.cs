@@ -43,7 +43,7 @@ namespace TelvoRo
         protected override ModuleInfo[] Modules { get; } =
         {
             new ModuleInfo(typeof(BuildRestrictions.Plugin), "Build Restrictions", "fentetor.valheim.buildrestrictions",
-                "Choose which building rules apply, set by the host for everyone.", new[] { "com.jotunn.jotunn" }),
+                "Choose which building rules apply, set by the host for everyone.", new[] { Jotunn.Main.ModGuid }),
             new ModuleInfo(typeof(StationRange.Plugin), "Station Range", "fentetor.valheim.stationrange",
                 "A slider per crafting station for its build range (workbench, forge, stonecutter, ...); the default is the game's own range."),
             new ModuleInfo(typeof(ComfortRange.Plugin), "Comfort Range", "fentetor.valheim.comfortrange",
@@ -73,7 +73,7 @@ namespace TelvoRo
                 oldTitles: "Chest Snapping"),
             new ModuleInfo(typeof(RugLift.Plugin), "Rug Lift", "fentetor.valheim.ruglift",
                 "Nordic Rugs stop clipping into stone floors, can hang on walls and come in 2x and 3x sizes.",
-                new[] { "com.jotunn.jotunn", "sosal.nordicrugs" }),
+                new[] { Jotunn.Main.ModGuid, "sosal.nordicrugs" }),
             new ModuleInfo(typeof(SafePortals.Plugin), "Safe Portals", "fentetor.valheim.safeportals",
                 "Enemies stop going for your portals: in vanilla every portal is a priority target."),
             new ModuleInfo(typeof(SpawnFreeRange.Plugin), "Spawn-Free Range", "fentetor.valheim.spawnfreerange",
@@ -82,7 +82,7 @@ namespace TelvoRo
                 "The hammer can take apart your ships, carts, battering ram and catapult: all materials back, cargo drops out."),
             new ModuleInfo(typeof(LevelStrength.Plugin), "Terrain Tools", "fentetor.valheim.levelstrength",
                 "Hoe and cultivator tools: any size (Left Shift + mouse wheel), square mode (G), a steady outline of exactly what changes, new Smooth, Slope, Raise, Lower and Reset pieces, Level ground that flattens the whole area, and more than 8 m of height.",
-                new[] { "com.jotunn.jotunn" }, oldTitles: "Level Strength"),
+                new[] { Jotunn.Main.ModGuid }, oldTitles: "Level Strength"),
             new ModuleInfo(typeof(QuickRotate.Plugin), "Quick Rotate", "fentetor.valheim.quickrotate",
                 "R turns the piece you are placing by 90 degrees (45 or 180 in the settings), Shift + R the other way."),
             new ModuleInfo(typeof(BuildMenuMemory.Plugin), "Build Menu Memory", "fentetor.valheim.buildmenumemory",
