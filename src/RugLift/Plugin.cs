@@ -17,7 +17,7 @@ namespace RugLift
 {
     [BepInPlugin(Guid, Name, Version)]
     [BepInDependency(Jotunn.Main.ModGuid)]
-    [BepInDependency("sosal.nordicrugs", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(NordicRugsGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : FentetorModule
     {
         public const string Guid = "fentetor.valheim.ruglift";
@@ -142,18 +142,18 @@ namespace RugLift
                     bool fur = t.Property("Fur").GetValue<bool>();
                     var recipe = t.Property("Recipe").GetValue<IReadOnlyDictionary<string, int>>();
 
-                    CustomPiece cloned = PieceManager.Instance.GetPiece(prefab);
-                    if (cloned?.PiecePrefab == null) continue;
+                    CustomPiece source = PieceManager.Instance.GetPiece(prefab);
+                    if (source?.PiecePrefab == null) continue;
                     // This is keyed by the base prefab name, which IsRug and SortRugs look up for
                     // every version.
                     RugNames[prefab] = name;
                     // Sideways versions are only added when wall versions are on.
-                    if (_wallRugs.Value && AddWall(cloned.PiecePrefab, prefab + WallSuffix, name + " (wall)", fur, recipe, false)) added++;
+                    if (_wallRugs.Value && AddWall(source.PiecePrefab, prefab + WallSuffix, name + " (wall)", fur, recipe, false)) added++;
                     if (_wallRugs.Value && _sidewaysRugs.Value &&
-                        AddWall(cloned.PiecePrefab, prefab + SidewaysSuffix, name + " (wall, sideways)", fur, recipe, true)) added++;
+                        AddWall(source.PiecePrefab, prefab + SidewaysSuffix, name + " (wall, sideways)", fur, recipe, true)) added++;
                     if (_largeRugs.Value)
                         foreach (int scale in LargeScales)
-                            if (AddLarge(cloned.PiecePrefab, prefab + LargeSuffix(scale), $"{name} ({scale}x)", fur, recipe, scale)) added++;
+                            if (AddLarge(source.PiecePrefab, prefab + LargeSuffix(scale), $"{name} ({scale}x)", fur, recipe, scale)) added++;
                 }
                 catch (Exception e) { Logger.LogWarning("Could not add a wall rug: " + e.Message); }
             }

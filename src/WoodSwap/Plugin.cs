@@ -72,8 +72,6 @@ namespace WoodSwap
 
         private static GameObject _holder;
 
-        public Plugin() { }
-
         private void Awake()
         {
             _instance = this;
@@ -480,7 +478,7 @@ namespace WoodSwap
                 }
 
                 // What the whole job needs, item by item.
-                Dictionary<string, int> shortfall = new Dictionary<string, int>();
+                Dictionary<string, int> needs = new Dictionary<string, int>();
                 // Requirements are summed by item name across all jobs. For example, two pieces
                 // each needing 2 of an item add up to 4. A piece made free by its global key adds
                 // nothing.
@@ -498,14 +496,14 @@ namespace WoodSwap
                             continue;
                         }
                         string name = requirement.m_resItem.m_itemData.m_shared.m_name;
-                        shortfall.TryGetValue(name, out int needed);
-                        shortfall[name] = needed + requirement.m_amount;
+                        needs.TryGetValue(name, out int needed);
+                        needs[name] = needed + requirement.m_amount;
                     }
                 }
 
                 // Each item counts the player's inventory plus every chest that qualifies. Each
                 // call to Available walks the chests again.
-                List<string> missing = shortfall.Where(c => Available(player, c.Key) < c.Value)
+                List<string> missing = needs.Where(c => Available(player, c.Key) < c.Value)
                     .Select(c => Localization.instance.Localize(c.Key) + " " + Available(player, c.Key) + "/" + c.Value).ToList();
                 if (missing.Count > 0)
                 {
@@ -516,7 +514,7 @@ namespace WoodSwap
                 // Nothing yields between the check above and this payment, so the counts that were
                 // checked are the counts paid from. Everything is paid before any piece is
                 // swapped.
-                foreach (KeyValuePair<string, int> cost in shortfall)
+                foreach (KeyValuePair<string, int> cost in needs)
                 {
                     Pay(player, cost.Key, cost.Value);
                 }
