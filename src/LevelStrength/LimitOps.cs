@@ -54,7 +54,6 @@ namespace LevelStrength
                 var method = AccessTools.Method(typeof(TerrainComp), name, name == "SmoothTerrain"
                     ? new[] { typeof(Vector3), typeof(float), typeof(bool), typeof(float) }
                     : new[] { typeof(Vector3), typeof(Vector3), typeof(TerrainOp.Settings) });
-                if (name == "PaintCleared") method = AccessTools.Method(typeof(TerrainComp), name, new[] { typeof(Vector3), typeof(Vector3), typeof(TerrainOp.Settings) });
                 if (method == null)
                 {
                     Plugin.Log?.LogWarning("TerrainComp." + name + " not found: it stays round in square mode.");

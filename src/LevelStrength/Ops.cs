@@ -49,7 +49,7 @@ namespace LevelStrength
         /// <summary>
         /// Never below the vanilla 8 m. A setting of 5 gives 8, 20 gives 20, and no config gives 8.
         /// </summary>
-        internal static float Limit { get { return Mathf.Max(8f, Plugin.MaxHeightChange?.Value ?? 8f); } }
+        internal static float Limit { get { return Mathf.Max(Plugin.VanillaLimit, Plugin.MaxHeightChange?.Value ?? Plugin.VanillaLimit); } }
 
         internal static float Distance(int dx, int dy, bool square)
         {
@@ -74,11 +74,11 @@ namespace LevelStrength
             hmap.WorldToVertex(worldPos, out int cx, out int cz);
             // Target is relative to the component, as heightmap heights are.
             float targetHeight = worldPos.y - comp.transform.position.y;
-            float maxRadius = levelRadius / hmap.m_scale;
-            float scale = Mathf.Max(maxRadius, smoothRadius / hmap.m_scale);
+            float innerRadius = levelRadius / hmap.m_scale;
+            float outerRadius = Mathf.Max(innerRadius, smoothRadius / hmap.m_scale);
             // Radii are in vertices, and the scan covers the larger one. Example: level 2 m,
-            // smooth 4 m, scale 1 gives maxRadius 2, scale 4 and a 9 × 9 scan.
-            int range = Mathf.CeilToInt(scale), width = Terrain.Width(comp) + 1;
+            // smooth 4 m, scale 1 gives innerRadius 2, outerRadius 4 and a 9 × 9 scan.
+            int range = Mathf.CeilToInt(outerRadius), width = Terrain.Width(comp) + 1;
 
             for (int z = cz - range; z <= cz + range; z++)
             {
@@ -86,16 +86,16 @@ namespace LevelStrength
                 {
                     if (x < 0 || z < 0 || x >= width || z >= width) continue;
                     float dist = Distance(x - cx, z - cz, square);
-                    if (dist > scale) continue;
+                    if (dist > outerRadius) continue;
 
                     float factor; // 1 inside the level radius, a strength-blended falloff outside it
-                    // maxRadius is 0 when levelling is off, so there is no full-strength core
+                    // innerRadius is 0 when levelling is off, so there is no full-strength core
                     // then.
-                    if (maxRadius > 0f && dist <= maxRadius) factor = 1f;
+                    if (innerRadius > 0f && dist <= innerRadius) factor = 1f;
                     else
                     {
-                        double distPerLength = dist / scale;
-                        // Example: dist 3, scale 4, power 2 gives 0.4375, and strength 0.5 lifts
+                        double distPerLength = dist / outerRadius;
+                        // Example: dist 3, outer radius 4, power 2 gives 0.4375, and strength 0.5 lifts
                         // it to about 0.72. Strength 1 levels the whole smooth radius flat.
                         factor = Mathf.Lerp(1f - (float)Math.Pow(distPerLength, power), 1f, strength);
                     }
@@ -105,7 +105,7 @@ namespace LevelStrength
                     // && binds before ||. With any strength above 0, the smoothing ring also goes
                     // into levelDelta under the height limit; otherwise it stays in smoothDelta,
                     // capped at ±1.
-                    if (maxRadius > 0f && dist <= maxRadius || strength > 0f)
+                    if (innerRadius > 0f && dist <= innerRadius || strength > 0f)
                     {
                         // Pending smoothing is folded in and zeroed so it is not counted twice.
                         levelDelta[idx] += smoothDelta[idx] + (targetHeight - height) * factor;
@@ -277,7 +277,7 @@ namespace LevelStrength
         {
             var map = new Sampler();
             // Samples are taken every 1 m regardless of heightmap scale.
-            float radius = op.Radius / 1f, scale = 1f;
+            float radius = op.Radius, scale = 1f;
             int extent = Mathf.CeilToInt(radius);
             float centerX = Mathf.FloorToInt(pos.x / scale + 0.5f) * scale, centerZ = Mathf.FloorToInt(pos.z / scale + 0.5f) * scale;
             double n = 0, sx = 0, sz = 0, sxx = 0, szz = 0, sxz = 0, sh = 0, sxh = 0, szh = 0;
@@ -337,14 +337,14 @@ namespace LevelStrength
             // Read by the patched distance calls inside the original.
             Ops.Square = square;
             // Vanilla square operations are left to the game unless square mode is on.
-            bool star = (modifier.m_level || modifier.m_smooth) && !(modifier.m_square && !square);
+            bool takeOver = (modifier.m_level || modifier.m_smooth) && !(modifier.m_square && !square);
             // Cultivating paint gets no extra strength unless included. The percent maps to 0–1,
             // so 40 gives 0.4.
             float strength = modifier.m_paintCleared && modifier.m_paintType == TerrainModifier.PaintType.Cultivate && !Plugin.IncludeCultivator.Value
                 ? 0f : Mathf.Clamp01(Plugin.Strength.Value / 100f);
             float limit = Ops.Limit;
             // Nothing differs from vanilla, so the original runs untouched.
-            if (!star || (strength <= 0f && limit <= 8f && !square)) return true;
+            if (!takeOver || (strength <= 0f && limit <= Plugin.VanillaLimit && !square)) return true;
             float levelRadius = modifier.m_level ? modifier.m_levelRadius : 0f;
             float smoothRadius = modifier.m_smooth ? modifier.m_smoothRadius : 0f;
             if (float.IsNaN(smoothRadius) || float.IsInfinity(smoothRadius)) return true;

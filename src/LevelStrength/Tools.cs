@@ -285,14 +285,13 @@ internal static class Tools
 		// With neither shader available there is no outline, and NewLine is tried again next
 		// frame.
 		if (_line == null) return;
-		bool square = _square;
 		Vector3 center = ghost.transform.position;
 		// Floor(x + 0.5) rounds half up to a whole meter: 3.5 gives 4 and -2.5 gives -2.
 		center.x = Mathf.Floor(center.x + 0.5f);
 		center.z = Mathf.Floor(center.z + 0.5f);
 		Sampler sampler = new();
 		List<Vector3> points = [];
-		if (square)
+		if (_square)
 		{
 			// The outline sits a hair outside the edge.
 			float half = radius + 0.02f; // a hair outside the edge
@@ -450,10 +449,8 @@ internal static class Tools
 	{
 		if (player == null) return;
 		BuildUi menu = Hud.instance != null ? Hud.instance.m_buildUi : null;
-		MethodInfo known = UpdateKnown;
-		MethodInfo available = UpdateAvailable;
-		known.Invoke(player, null);
-		available.Invoke(player, null);
+		UpdateKnown.Invoke(player, null);
+		UpdateAvailable.Invoke(player, null);
 		if (menu != null) MenuScratch(menu).Clear();
 	}
 
