@@ -250,9 +250,9 @@ namespace BuildMenuMemory
             {
                 text.Append(tab.Key).Append(Field).Append(tab.Value).Append(Entry);
             }
-            foreach (KeyValuePair<string, string> tag in Folders)
+            foreach (KeyValuePair<string, string> folder in Folders)
             {
-                text.Append(tag.Key).Append(Field).Append(tag.Value).Append(Entry);
+                text.Append(folder.Key).Append(Field).Append(folder.Value).Append(Entry);
             }
             if (text.Length > 0)
             {

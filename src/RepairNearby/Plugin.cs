@@ -79,12 +79,12 @@ namespace RepairNearby
             {
                 // Swamp gives "Spawners standing in the Swamp (body piles, bone piles, and ones
                 // from mods)". An empty example gives just "(ones from mods)".
-                string landscape = $"Spawners standing in the {BiomeNames[i]}" + (Examples[i].Length > 0 ? $" ({Examples[i]}, and ones from mods)" : " (ones from mods)");
+                string subject = $"Spawners standing in the {BiomeNames[i]}" + (Examples[i].Length > 0 ? $" ({Examples[i]}, and ones from mods)" : " (ones from mods)");
                 _repair[i] = Config.Bind("Repair spawners", BiomeNames[i], false,
-                    $"{landscape}: the key also heals damaged ones within the radius back to full health. " +
+                    $"{subject}: the key also heals damaged ones within the radius back to full health. " +
                     "The game never heals spawners: every stray hit while farming stays until they break.");
                 _protect[i] = Config.Bind("Protect spawners", BiomeNames[i], false,
-                    $"{landscape} take no damage at all: not from your hits or splash damage, not from creatures' arrows or other players, so farming next to one can never break it.");
+                    $"{subject} take no damage at all: not from your hits or splash damage, not from creatures' arrows or other players, so farming next to one can never break it.");
             }
             // This must come after every switch is bound, since it sets their values.
             CarryOverOldSwitches();

@@ -34,8 +34,8 @@ namespace SnowToggle
                 "A key that switches \"Hide snow\" on and off while you play (empty: none, use F1).");
 
             // Switching the config shows it at once.
-            _hide.SettingChanged += new EventHandler((_, __) => RefreshAll());
-            _which.SettingChanged += new EventHandler((_, __) => RefreshAll());
+            _hide.SettingChanged += (_, __) => RefreshAll();
+            _which.SettingChanged += (_, __) => RefreshAll();
 
             PatchModule(typeof(Plugin));
             // Set after patching and before the refresh, so the first refresh already hides the
@@ -58,7 +58,7 @@ namespace SnowToggle
             if (player == null || _key.Value.MainKey == KeyCode.None || !_key.Value.IsDown()) return;
             // No toggling while typing in chat, the console, a text box or a menu.
             if ((Chat.instance != null && Chat.instance.HasFocus()) || Console.IsVisible()
-                || TextInput.IsVisible() || global::Menu.IsVisible()) return;
+                || TextInput.IsVisible() || Menu.IsVisible()) return;
             // Setting the value fires SettingChanged, which refreshes every piece.
             _hide.Value = !_hide.Value;
             player.Message(MessageHud.MessageType.TopLeft,

@@ -97,9 +97,9 @@ namespace SnowUnderRoofs
         private static float _dirtySince;
         private static float _nextSweep;
         private static float _gap;            // How much air to leave between a piece and what is over it.
-        private static bool _veeLooked;
-        private static System.Collections.IDictionary _veePieces;
-        private static System.Reflection.MethodInfo _veeRemove;
+        private static bool _mergeRenderLooked;
+        private static System.Collections.IDictionary _mergeRenderPieces;
+        private static System.Reflection.MethodInfo _mergeRenderRemove;
 
         // ------------------------------------------------------------------- Tracking
 
@@ -491,25 +491,25 @@ namespace SnowUnderRoofs
         {
             // The lookup runs once. A missing type, or a Remove method that does not take three
             // parameters, leaves this as a no-op.
-            if (!_veeLooked)
+            if (!_mergeRenderLooked)
             {
-                _veeLooked = true;
+                _mergeRenderLooked = true;
                 Type type = AccessTools.TypeByName("PerfMod.MergeRender");
-                _veePieces = type != null ? AccessTools.Field(type, "s_pieces")?.GetValue(null) as System.Collections.IDictionary : null;
-                _veeRemove = type != null ? AccessTools.Method(type, "Remove") : null;
-                if (_veeRemove != null && _veeRemove.GetParameters().Length != 3)
-                    _veeRemove = null;
+                _mergeRenderPieces = type != null ? AccessTools.Field(type, "s_pieces")?.GetValue(null) as System.Collections.IDictionary : null;
+                _mergeRenderRemove = type != null ? AccessTools.Method(type, "Remove") : null;
+                if (_mergeRenderRemove != null && _mergeRenderRemove.GetParameters().Length != 3)
+                    _mergeRenderRemove = null;
             }
-            if (_veePieces == null || _veeRemove == null || !_veePieces.Contains(wear))
+            if (_mergeRenderPieces == null || _mergeRenderRemove == null || !_mergeRenderPieces.Contains(wear))
                 return;
             try
             {
-                _veeRemove.Invoke(null, new object[] { _veePieces[wear], "Snow Under Roofs material", 0.5f });
+                _mergeRenderRemove.Invoke(null, new object[] { _mergeRenderPieces[wear], "Snow Under Roofs material", 0.5f });
             }
             catch (Exception)
             {
                 // After one failed call it is not tried again.
-                _veeRemove = null;
+                _mergeRenderRemove = null;
             }
         }
 
@@ -658,7 +658,7 @@ namespace SnowUnderRoofs
             Vector3 first = Spread(xx, xy, xz, yy, yz, zz, new Vector3(1f, 0.1f, 0.3f), Vector3.zero);
             Vector3 second = Spread(xx, xy, xz, yy, yz, zz, new Vector3(0.3f, 0.1f, 1f), first);
             Vector3 normal = Vector3.Cross(first, second);
-            return normal.sqrMagnitude < 1e-06f ? Vector3.up : normal.normalized;
+            return normal.sqrMagnitude < 1e-6f ? Vector3.up : normal.normalized;
         }
 
         private static Vector3 Spread(double xx, double xy, double xz, double yy, double yz, double zz, Vector3 start, Vector3 away)
