@@ -72,11 +72,11 @@ internal static class MaterialsList
         var search = Windows.SearchBox(_window.Panel, 24f, 100f, 340f, 38f, "Search material or piece...");
         search.onValueChanged.AddListener(text => { _query = (text ?? "").Trim(); Fill(); });
         _window.Search = search;
-        int short_ = _materials.Count(l => l.Missing > 0);
+        int shortOf = _materials.Count(l => l.Missing > 0);
         Windows.Place(Windows.Text(_window.Panel,
-                _materials.Count == 0 ? "" : short_ == 0 ? "You have everything"
-                    : $"Short of {short_} of {_materials.Count} materials",
-                20f, short_ == 0 ? Green : Red, TextAlignmentOptions.Right).rectTransform,
+                _materials.Count == 0 ? "" : shortOf == 0 ? "You have everything"
+                    : $"Short of {shortOf} of {_materials.Count} materials",
+                20f, shortOf == 0 ? Green : Red, TextAlignmentOptions.Right).rectTransform,
             384f, 104f, 472f, 30f);
         var header = Windows.Rect("Header", _window.Panel);
         Windows.Place(header, 24f, HeaderY, _window.RowWidth, 32f);
@@ -130,7 +130,7 @@ internal static class MaterialsList
     }
     private static readonly string[] Titles = { "Material", "Total", "Have", "Missing" };
 
-    private static readonly TextMeshProUGUI[] Headers = new TextMeshProUGUI[4];
+    private static readonly TextMeshProUGUI[] Headers = new TextMeshProUGUI[Titles.Length];
     private static readonly MethodInfo CheckAccess =
         AccessTools.Method(typeof(Container), "CheckAccess", new[] { typeof(long) });
     private static Column _sort = Column.Total;
@@ -227,22 +227,22 @@ internal static class MaterialsList
 
         for (int i = 0; i < lines.Count; i++)
         {
-            var line_ = lines[i];
+            var item = lines[i];
             var row = Windows.Rect("Row", _window.Content);
             Windows.Place(row, 0f, y, w, RowHeight);
             row.gameObject.AddComponent<Image>().color = i % 2 == 0 ? Windows.RowEven : Windows.RowOdd;
-            if (line_.Icon != null) Windows.Picture(row, line_.Icon, 10f, 4f, 32f, 32f);
-            Windows.Place(Windows.Text(row, line_.Name, 20f, Windows.Body).rectTransform,
+            if (item.Icon != null) Windows.Picture(row, item.Icon, 10f, 4f, 32f, 32f);
+            Windows.Place(Windows.Text(row, item.Name, 20f, Windows.Body).rectTransform,
                 52f, 6f, NameWidth(), 28f);
-            Windows.Place(Windows.Text(row, Number(line_.Amount), 20f, Windows.Body, TextAlignmentOptions.Right).rectTransform,
+            Windows.Place(Windows.Text(row, Number(item.Amount), 20f, Windows.Body, TextAlignmentOptions.Right).rectTransform,
                 ColumnX(1), 6f, ColumnWidth, 28f);
             if (material)
             {
-                bool enough = line_.Missing == 0;
-                Windows.Place(Windows.Text(row, Number(line_.Have), 20f, enough ? Green : Red,
+                bool enough = item.Missing == 0;
+                Windows.Place(Windows.Text(row, Number(item.Have), 20f, enough ? Green : Red,
                         TextAlignmentOptions.Right).rectTransform,
                     ColumnX(2), 6f, ColumnWidth, 28f);
-                Windows.Place(Windows.Text(row, enough ? "-" : Number(line_.Missing), 20f,
+                Windows.Place(Windows.Text(row, enough ? "-" : Number(item.Missing), 20f,
                         enough ? Windows.Dim : Red, TextAlignmentOptions.Right).rectTransform,
                     ColumnX(3), 6f, ColumnWidth, 28f);
             }

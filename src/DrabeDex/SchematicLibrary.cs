@@ -42,7 +42,6 @@ internal static class SchematicLibrary
     internal static Schematic Load(string file, bool pieces)
     {
         var s = new Schematic { File = file, Name = Path.GetFileNameWithoutExtension(file) };
-        var inv = CultureInfo.InvariantCulture;
         foreach (var raw in File.ReadLines(file))
         {
             var line = raw.Trim();
@@ -56,7 +55,7 @@ internal static class SchematicLibrary
                 {
                     case "name": if (val.Length > 0) s.Name = val; break;
                     case "saved": s.Saved = val; break;
-                    case "pieces": int.TryParse(val, NumberStyles.Integer, inv, out s.Count); break;
+                    case "pieces": int.TryParse(val, NumberStyles.Integer, Inv, out s.Count); break;
                     case "ground": s.Ground = P(val); break;
                     case "size":
                         var d = val.Split(' ');

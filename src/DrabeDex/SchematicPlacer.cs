@@ -22,7 +22,7 @@ internal static class SchematicPlacer
 	{
 		public MonoBehaviour Runner;
 		public Func<Player, bool> Allowed;
-		public Func<BepInEx.Configuration.KeyboardShortcut> FreeKey;
+		public Func<KeyboardShortcut> FreeKey;
 		public Func<float> HeightStep;
 		public Func<int> GhostPieces;
 		public Func<Player, Plan, bool> Check;
@@ -593,8 +593,8 @@ internal static class SchematicPlacer
 			return Vector3.zero;
 		}
 		// Own snap points outside the built points' box, widened by the largest shift, cannot match.
-		lowCorner -= Vector3.one * 2f;
-		highCorner += Vector3.one * 2f;
+		lowCorner -= Vector3.one * MaxShift;
+		highCorner += Vector3.one * MaxShift;
 		Dictionary<Vector3Int, int> votes = new Dictionary<Vector3Int, int>();
 		Dictionary<Vector3Int, Vector3> shifts = new Dictionary<Vector3Int, Vector3>();
 		foreach (Vector3 own in _snaps)
@@ -616,9 +616,9 @@ internal static class SchematicPlacer
 						{
 							continue;
 						}
-						foreach (Vector3 point2 in onSpot)
+						foreach (Vector3 builtPoint in onSpot)
 						{
-							Vector3 shift = point2 - point;
+							Vector3 shift = builtPoint - point;
 							if (shift.sqrMagnitude > MaxShift * MaxShift)
 							{
 								continue;
@@ -660,7 +660,7 @@ internal static class SchematicPlacer
 	/// Cells are 2 m, the same as MaxShift, so a built point within MaxShift of an own point always
 	/// lies in the same or a neighbouring cell; the 3×3×3 scan in BestShift relies on that.
 	/// </summary>
-	static Vector3Int Cell(Vector3 p) => new Vector3Int(Mathf.FloorToInt(p.x / 2f), Mathf.FloorToInt(p.y / 2f), Mathf.FloorToInt(p.z / 2f));
+	static Vector3Int Cell(Vector3 p) => new Vector3Int(Mathf.FloorToInt(p.x / MaxShift), Mathf.FloorToInt(p.y / MaxShift), Mathf.FloorToInt(p.z / MaxShift));
 
 	/// <summary>
 	/// _aimValid is set only by a Tick that found an aim, so Paste uses the pose the ghost was last
