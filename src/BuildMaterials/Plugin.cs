@@ -181,18 +181,18 @@ namespace BuildMaterials
             }
             _tool = UnityEngine.Object.Instantiate(repair, _holder.transform, false);
             _tool.name = ToolName;
-            Piece state = _tool.GetComponent<Piece>();
-            state.m_repairPiece = false;
-            state.m_removePiece = false;
-            state.m_name = "Build Materials";
-            state.m_description = "Click a building piece: every material the whole building connected to it costs, what you have (inventory and nearby chests) and what is missing.";
-            state.m_category = Piece.PieceCategory.BuildingWorkbench;
-            state.m_resources = new Piece.Requirement[0];
-            state.m_craftingStation = null;
-            Sprite game = ZNetScene.instance.GetPrefab("piece_chest_wood")?.GetComponent<Piece>()?.m_icon;
-            IconSheet sheets = new IconSheet(typeof(Plugin).Assembly, "WoodSwap.CreativeIcons", w => _log?.LogWarning(w));
+            Piece piece = _tool.GetComponent<Piece>();
+            piece.m_repairPiece = false;
+            piece.m_removePiece = false;
+            piece.m_name = "Build Materials";
+            piece.m_description = "Click a building piece: every material the whole building connected to it costs, what you have (inventory and nearby chests) and what is missing.";
+            piece.m_category = Piece.PieceCategory.BuildingWorkbench;
+            piece.m_resources = new Piece.Requirement[0];
+            piece.m_craftingStation = null;
+            Sprite chestIcon = ZNetScene.instance.GetPrefab("piece_chest_wood")?.GetComponent<Piece>()?.m_icon;
+            IconSheet icons = new IconSheet(typeof(Plugin).Assembly, "WoodSwap.CreativeIcons", w => _log?.LogWarning(w));
             // Uses the icon from the embedded sheet, falling back to the wood chest's icon.
-            state.m_icon = sheets.For("buildmaterials", null) ?? game;
+            piece.m_icon = icons.For("buildmaterials") ?? chestIcon;
             return true;
         }
 
