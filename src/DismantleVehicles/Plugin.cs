@@ -100,7 +100,7 @@ public class Plugin : FentetorModule
 		{
 			piece.m_canBeRemoved = true;
 			// Entries for destroyed pieces compare equal to null and are pruned here.
-			Opened.RemoveWhere(p => p == null); // drops pieces that are gone
+			Opened.RemoveWhere(p => p == null);
 			Opened.Add(piece);
 		}
 		else if (!open && Opened.Remove(piece)) piece.m_canBeRemoved = false;

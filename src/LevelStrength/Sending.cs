@@ -204,7 +204,7 @@ namespace LevelStrength
 			catch (Exception e)
 			{
 				// Reflection wraps the thrown exception, so the inner one is logged.
-				Plugin.Log?.LogWarning("Terrain tool click failed: " + ((e.InnerException ?? e)));
+				Plugin.Log?.LogWarning("Terrain tool click failed: " + (e.InnerException ?? e));
 			}
 			finally
 			{

@@ -294,7 +294,7 @@ internal static class Tools
 		if (_square)
 		{
 			// The outline sits a hair outside the edge.
-			float half = radius + 0.02f; // a hair outside the edge
+			float half = radius + 0.02f;
 			// This gives about one point per meter of side, and at least 4. For a size of 3: half
 			// is 3.02, so 7 points per side and 28 in all.
 			int perSide = Mathf.Max(4, Mathf.CeilToInt(half * 2f));
